@@ -1,0 +1,7 @@
+namespace Obmevia.Application
+{
+	public interface IAppDataStorage
+	{
+		string GetRootFolder();
+	}
+}

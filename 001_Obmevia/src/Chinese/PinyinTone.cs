@@ -1,0 +1,10 @@
+namespace Obmevia.Chinese
+{
+	public enum PinyinTone
+	{
+		None,
+		ASCII,
+		Unicode,
+	}
+
+}

@@ -1,0 +1,8 @@
+namespace Obmevia.Coding
+{
+	public enum CharCase
+	{
+		Lower,
+		Upper,
+	}
+}

@@ -1,0 +1,16 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+namespace Obmevia.Logging
+{
+	public interface ILogFilter
+	{
+		bool IsEnabled(LogLevel logLevel);
+		bool IsMatch<TState>(string loggerName, LogLevel level, EventId eventId, TState state, Exception exception);
+	}
+
+	public interface ILogFilterBuilder<TFilter> where TFilter : LogFilter
+	{
+		TFilter Build();
+	}
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Obmevia.Mailing
+{
+	public interface IEmailSender
+	{
+		Task SendMailAsync(EmailMessage mail);
+	}
+}

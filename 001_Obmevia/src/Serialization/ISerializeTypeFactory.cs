@@ -1,0 +1,10 @@
+using Obmevia.Collections;
+using System;
+
+namespace Obmevia.Serialization
+{
+	public interface ISerializeTypeFactory
+	{
+		ISerializeType Create(Type type);
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Obmevia.Serialization
+{
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public class SerializeIgnoreAttribute: Attribute
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Obmevia.Collections;
+
+namespace Obmevia.Serialization
+{
+	enum SerializeNameMode
+	{
+		Original,
+		Specified,
+		CamelCase,
+	}
+}
