@@ -22,6 +22,7 @@ namespace Obmevia
         {
             if (task.IsCompleted || millisecondsTimeout == Timeout.Infinite)
             {
+                await task.ConfigureAwait(false);
                 return;
             }
             if (millisecondsTimeout == 0)

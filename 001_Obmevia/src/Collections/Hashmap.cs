@@ -11,7 +11,7 @@ namespace Obmevia.Collections
 
         public bool Contains(object key) => _store.ContainsKey(key);
 
-        public IDictionaryEnumerator GetEnumerator() => _store.GetEnumerator();
+        public IDictionaryEnumerator GetEnumerator() => ((IDictionary) _store).GetEnumerator();
 
         public void Remove(object key) => _store.Remove(key);
 

@@ -171,7 +171,7 @@ namespace Obmevia.Collections
             if (_parent != null)
             {
                 item.SetParent(_parent);
-                item.Index = index;
+                SetIndexes(index);
             }
             else
             {
@@ -198,6 +198,24 @@ namespace Obmevia.Collections
 
             item.SetParent(null);
             item.Index = -1;
+            SetIndexes(index);
+        }
+
+
+        /// <summary>
+        /// 从指定位置起重新设置子节点的索引。
+        /// </summary>
+        private void SetIndexes(int from)
+        {
+            if (_parent == null)
+            {
+                return;
+            }
+
+            for (var i = from; i < _list.Count; i++)
+            {
+                _list[i].Index = i;
+            }
         }
 
 
@@ -252,6 +270,7 @@ namespace Obmevia.Collections
         public void Sort(Comparison<NodeTree<T>> comparison)
         {
             _list.Sort(comparison);
+            SetIndexes(0);
         }
 
 

@@ -108,7 +108,9 @@ namespace Obmevia.Common {
         public static bool IsValid<T>(this T value) where T : struct, Enum {
             // IsFlags comes from the [Flags] attribute, read once per type in EnumTraits.
             if (EnumTraits<T>.IsFlags) {
-                return value.SplitFlags().All(x => x.IsDefined());
+                // Every set bit must belong to a declared member: the split members together give
+                // back the value only when no undefined bit is left over.
+                return value.SplitFlags().Aggregate(0L, (bits, x) => bits | EnumTraits<T>.ToLong(x)) == EnumTraits<T>.ToLong(value);
             }
             // A non-flag value must equal a declared member; (Color)42 is invalid when no member
             // has the value 42.

@@ -37,10 +37,15 @@ namespace Obmevia.Common {
 
             if (exception is AggregateException aex) {
                 foreach (var ex in aex.InnerExceptions) {
-                    // Children are written before the outer exception's own InnerException, which
-                    // the caller's loop handles next.
-                    ExtractException(sb, ex);
+                    // Each child is written with its own chain; the outer InnerException is the
+                    // first child, so it is not followed again.
+                    var inner = ex;
+                    while (inner != null) {
+                        inner = ExtractException(sb, inner);
+                    }
                 }
+
+                return null;
             }
 
             if (exception is ReflectionTypeLoadException reflectEx) {

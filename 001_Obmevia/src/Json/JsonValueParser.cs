@@ -1,6 +1,5 @@
 using System.Runtime.Serialization.Json;
 using Obmevia.Common;
-using Obmevia.Common.Reflection;
 
 namespace Obmevia.Json
 {

@@ -8,9 +8,4 @@ namespace Obmevia.Logging
 		bool IsEnabled(LogLevel logLevel);
 		bool IsMatch<TState>(string loggerName, LogLevel level, EventId eventId, TState state, Exception exception);
 	}
-
-	public interface ILogFilterBuilder<TFilter> where TFilter : LogFilter
-	{
-		TFilter Build();
-	}
 }

@@ -95,20 +95,10 @@ namespace Obmevia.Reflection
 
         private static IEnumerable<FieldInfo> GetFields(Type type)
         {
-            var fields = Enumerable.Empty<FieldInfo>();
-
-            Type temp = type;
-            while (temp != null)
-            {
-                var temptype = temp.GetTypeInfo();
-                // DeclaredFields includes private members at each level, which would be hidden
-                // from a lookup on the derived type. Walking up the chain collects derived fields
-                // before base ones.
-                fields = fields.Concat(temptype.DeclaredFields.Where(x => !x.IsStatic));
-                temp = temptype.BaseType;
-            }
-
-            return fields;
+            // DeclaredFields includes private members at each level, which would be hidden
+            // from a lookup on the derived type. Walking up the chain collects derived fields
+            // before base ones.
+            return type.SelfAndBaseTypes().SelectMany(x => x.DeclaredFields.Where(f => !f.IsStatic));
         }
     }
 }

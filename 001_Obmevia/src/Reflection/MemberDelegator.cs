@@ -89,7 +89,7 @@ namespace Obmevia.Reflection
             return lambda.Compile();
         }
 
-        public static CommonAction CreateAction(MethodInfo method)
+        public static CommonAction CreateAction(this MethodInfo method)
         {
             var target = Expression.Parameter(typeof(object), "target");
             var castTarget = method.IsStatic ? null : Expression.Convert(target, method.DeclaringType);

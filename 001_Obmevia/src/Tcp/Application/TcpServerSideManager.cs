@@ -153,14 +153,14 @@ namespace Obmevia.Tcp.Application
                 {
                     this._log.LogError(105, ex, "启动 TCP 监听({ip}:{port})失败", this._ip, this._port);
                     listener.Stop();
-                    return Obmevia.Threading.Tasks.False;
+                    return Obmevia.Tasks.False;
                 }
 
                 this._listener = listener;
             }
 
             this._log.LogTrace(106, "已启动监听: {ip}:{port}", this._ip, this._port);
-            return Obmevia.Threading.Tasks.True;
+            return Obmevia.Tasks.True;
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace Obmevia.Tcp.Application
                 this._log.LogTrace(107, "已停止监听: {ip}:{port}", this._ip, this._port);
             }
 
-            return Obmevia.Threading.Tasks.True;
+            return Obmevia.Tasks.True;
         }
 
         private readonly object _lockee = new object();

@@ -5,6 +5,8 @@ namespace Obmevia.Tcp.Hubs
 {
     public interface ICallbackReply<in TSession> where TSession : NetworkSession
     {
+        object Value { get; }
+
         Action<TSession> ReplySentCallback { get; }
     }
 
