@@ -15,5 +15,10 @@ namespace Obmevia.Json
         public static JsonObject Object(IEnumerable<JsonPair> members=null) { return new JsonObject(members ?? new List<JsonPair>()); }
 
         public abstract object DirectValue { get; }
+
+        /// <summary>
+        /// The value as compact JSON text.
+        /// </summary>
+        public override string ToString() => StringJsonTransformer.ToString(this);
     }
 }

@@ -1,0 +1,13 @@
+namespace Obmevia.Json
+{
+    public sealed class JsonNull : JsonValue
+    {
+        public static readonly JsonNull Instance = new JsonNull();
+
+        private JsonNull()
+        {
+        }
+
+        public override object DirectValue => null;
+    }
+}
