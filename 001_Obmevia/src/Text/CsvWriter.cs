@@ -25,8 +25,8 @@ namespace Obmevia.Text
         private readonly bool _withoutHeaders;
         private readonly string _delemiter;
         /// <summary>
-        /// Holds each distinct character of the delimiter plus carriage return and line feed; a
-        /// field containing any one of them is wrapped in quotes.
+        /// Holds each distinct character of the delimiter plus carriage return, line feed and the
+        /// double quote; a field containing any one of them is wrapped in quotes.
         /// </summary>
         private readonly char[] _quotingChars;
         private const string DefaultDelemiter = ",";
@@ -58,7 +58,7 @@ namespace Obmevia.Text
             _delemiter = delemiter??DefaultDelemiter;
             // With a multi-character delimiter such as "; " every single character counts, so a
             // field containing just a space gets quoted.
-            _quotingChars = new HashSet<char>((_delemiter + "\r\n").Cast<char>()).ToArray();
+            _quotingChars = new HashSet<char>((_delemiter + "\r\n\"").Cast<char>()).ToArray();
         }
 
         /// <summary>
