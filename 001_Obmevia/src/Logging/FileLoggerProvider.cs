@@ -48,7 +48,7 @@ namespace Obmevia.Logging
 
             public bool IsEnabled(LogLevel logLevel)
             {
-                return logLevel > _provider.MinLogLevel;
+                return logLevel >= _provider.MinLogLevel;
             }
 
             public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)

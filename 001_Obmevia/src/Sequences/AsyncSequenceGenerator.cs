@@ -32,7 +32,7 @@ namespace Obmevia.Sequences
 
             await OnValueGenerated(max, count).ConfigureAwait(false);
 
-            return Enumerable.Range(max - count, count).ToArray();
+            return Enumerable.Range(max - count + 1, count).ToArray();
         }
 
         protected virtual Task OnValueGenerated(int maxValue, int count)

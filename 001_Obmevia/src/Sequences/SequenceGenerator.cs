@@ -30,7 +30,7 @@ namespace Obmevia.Sequences
 
             OnValueGenerated(max, count);
 
-            return Enumerable.Range(max - count, count).ToArray();
+            return Enumerable.Range(max - count + 1, count).ToArray();
         }
 
         protected virtual void OnValueGenerated(int maxValue, int count)
