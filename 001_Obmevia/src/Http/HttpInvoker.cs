@@ -101,7 +101,7 @@ namespace Obmevia.Http
         protected JsonRequestInfo PostJson(string url, object value, ObjectJsonTransformer transformer = null, IEnumerable<RequestParameter> urlParameters = null)
         {
             transformer = transformer ?? ObjectJsonTransformer.Create();
-            return PostJson(url, transformer.ParseObject(value), RequestParameterCollection.Extract(urlParameters));
+            return PostJson(url, transformer.ParseObject(value), urlParameters);
         }
 
         protected virtual JsonRequestInfo CreateJsonRequestInfo(string url, JsonValue value, IEnumerable<RequestParameter> urlParameters)

@@ -41,7 +41,7 @@ namespace Obmevia.Security
 
         private static byte[] Encrypt(byte[] data, byte[] key, byte[] iv)
         {
-            var algorithm = SymmetricAlgorithm.Create();
+            var algorithm = Aes.Create();
             var stream = new MemoryStream();
             var cryptoStream = new CryptoStream(stream, algorithm.CreateEncryptor(key, iv), CryptoStreamMode.Write);
             cryptoStream.Write(data, 0, data.Length);
@@ -67,7 +67,7 @@ namespace Obmevia.Security
 
         private static byte[] Decrypt(byte[] data, byte[] key, byte[] iv)
         {
-            var algorithm = SymmetricAlgorithm.Create();
+            var algorithm = Aes.Create();
             var stream = new MemoryStream();
             var cryptoStream = new CryptoStream(stream, algorithm.CreateDecryptor(key, iv), CryptoStreamMode.Write);
             cryptoStream.Write(data, 0, data.Length);

@@ -1,0 +1,6 @@
+namespace Obmevia.Mailing
+{
+	public class EmailMessage
+	{
+	}
+}
