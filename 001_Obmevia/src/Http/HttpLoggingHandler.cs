@@ -101,6 +101,7 @@ namespace Obmevia.Http
             var responseStream = await content.ReadAsStreamAsync().ConfigureAwait(false);
             var buffer = new byte[maxBytes];
             var bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
+            responseStream.Position = 0;
             var segment = new ArraySegment<byte>(buffer, 0, bytesRead);
             var encoding = GetEncoding(content.Headers, segment);
             encoding.GetDecoder().Reset(); // Reset the decoder state in case the last batch ended in mid-character bytes

@@ -108,7 +108,7 @@ namespace Obmevia.Http
 			{
 				uri = new Uri(url, UriKind.RelativeOrAbsolute);
 			}
-			catch (ArgumentException)
+			catch (Exception e) when (e is ArgumentException || e is UriFormatException)
 			{
 				return false;
 			}
