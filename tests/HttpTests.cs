@@ -52,7 +52,10 @@ namespace Tests
                 try { c = await _listener.GetContextAsync(); }
                 catch (Exception) { return; }
                 var body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                var (status, text) = _answer(c.Request.HttpMethod, c.Request.RawUrl, c.Request.QueryString, body);
+                (int, string) answer;
+                try { answer = _answer(c.Request.HttpMethod, c.Request.RawUrl, c.Request.QueryString, body); }
+                catch (Exception e) { answer = (500, e.Message); }
+                var (status, text) = answer;
                 var bytes = Encoding.UTF8.GetBytes(text);
                 c.Response.StatusCode = status;
                 c.Response.ContentType = "application/json; charset=utf-8";
