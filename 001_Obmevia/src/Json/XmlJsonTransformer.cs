@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -118,7 +119,7 @@ namespace Obmevia.Json
                 else
                 {
                     var je = (JsonNumber) d;
-                    _writer.WriteElementString(Number, je.Value.ToString());
+                    _writer.WriteElementString(Number, je.Value.ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -152,7 +153,7 @@ namespace Obmevia.Json
                     }
                     else if (d is JsonNumber jn)
                     {
-                        _writer.WriteAttributeString(k, jn.Value.ToString());
+                        _writer.WriteAttributeString(k, jn.Value.ToString(CultureInfo.InvariantCulture));
                     }
                     else if (d is JsonString js)
                     {
@@ -292,7 +293,7 @@ namespace Obmevia.Json
                                     }
                                     else if (IsNumeric(value))
                                     {
-                                        o.Add(_reader.Name, JsonValue.Number(double.Parse(value)));
+                                        o.Add(_reader.Name, JsonValue.Number(double.Parse(value, CultureInfo.InvariantCulture)));
                                     }
                                     else
                                     {
@@ -371,7 +372,7 @@ namespace Obmevia.Json
                     {
                         if (isEmptyElement)
                         {
-                            throw new InvalidOperationException();
+                            return JsonValue.String("");
                         }
 
                         var s = "";
@@ -409,7 +410,7 @@ namespace Obmevia.Json
                                     s += _reader.Value;
                                     break;
                                 case XmlNodeType.EndElement:
-                                    return JsonValue.Number(double.Parse(s));
+                                    return JsonValue.Number(double.Parse(s, CultureInfo.InvariantCulture));
                                 default:
                                     throw new InvalidOperationException();
                             }
