@@ -599,7 +599,7 @@ namespace Obmevia.Json
             long unixTime = long.MinValue;
             if (v is JsonNumber number)
                 unixTime = Convert.ToInt64(number.Value);
-            else if (v is JsonString s && long.TryParse(s.Value, out var u))
+            else if (v is JsonString s && long.TryParse(s.Value, out var u) && !DateTime.TryParseExact(s.Value, Format, null, DateTimeStyles.AssumeLocal, out _))
                 unixTime = u;
 
             if (unixTime != long.MinValue)
