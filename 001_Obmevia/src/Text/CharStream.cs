@@ -42,13 +42,13 @@ namespace Obmevia.Text
         }
 
         /// <summary>
-        /// The row and column of the next char to read, both counted from 1.
+        /// The row and column of the last char read, both counted from 1.
         /// </summary>
         public CharLocation Location
         {
             get
             {
-                var end = Math.Min(Index, _text.Length);
+                var end = Math.Max(Math.Min(Index, _text.Length) - 1, 0);
                 var lineStart = end == 0 ? 0 : _text.LastIndexOf('\n', end - 1) + 1;
                 var row = 1;
                 for (var i = 0; i < lineStart; i++)
