@@ -84,7 +84,7 @@ namespace Obmevia.Collections
 
         public bool TryGetValue(TKey key, out TValue value) => _store.TryGetValue(key, out value);
 
-        public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex) => this.ToList().CopyTo(array, arrayIndex);
+        public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex) => this.Select(x => x).ToList().CopyTo(array, arrayIndex);
 
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => _keys.Select(x => new KeyValuePair<TKey, TValue>(x, _store[x])).GetEnumerator();
 
