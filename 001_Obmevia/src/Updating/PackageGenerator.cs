@@ -30,7 +30,7 @@ namespace Obmevia.Updating
         /// <returns></returns>
         public static bool LoadPackageInfoFromFiles(string folderPath,  out Manifest manifest, ILogger logger = null)
         {
-            var product = Path.GetFileName(Path.GetFullPath(folderPath)).TrimEnd('/', '\\');
+            var product = Path.GetFileName(Path.GetFullPath(folderPath).TrimEnd('/', '\\'));
             var buildTime = DateTime.MinValue;
             foreach (var file in Directory.EnumerateFiles(folderPath))
             {

@@ -22,9 +22,9 @@ namespace Obmevia.Updating
         {
             _inputFile = Path.GetFullPath(inputFile);
             _outputFile = Path.GetFullPath(outputFile);
-            _transformFolder = Path.GetFullPath(transformFolder).TrimEnd('/', '\\') + "\\";
+            _transformFolder = Path.GetFullPath(transformFolder).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             _environment = environment;
-            _tempFolder = Path.GetFullPath(tempFolder).TrimEnd('/', '\\') + "\\";
+            _tempFolder = Path.GetFullPath(tempFolder).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
         }
 
         public void Transform()
@@ -72,7 +72,7 @@ namespace Obmevia.Updating
 
         private void ReplaceFolder(string from, string to)
         {
-            from = from.TrimEnd('/', '\\') + "\\";
+            from = from.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             if (!Directory.Exists(to))
             {
                 Directory.CreateDirectory(to);
@@ -101,7 +101,7 @@ namespace Obmevia.Updating
 
         private void ReplaceExeIcons(string from, string to)
         {
-            from = from.TrimEnd('/', '\\') + "\\";
+            from = from.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             foreach (var fileFrom in Directory.GetFiles(from, "*.exe.ico", SearchOption.AllDirectories))
             {
                 var partialFileName = fileFrom.Substring(from.Length);
@@ -126,7 +126,7 @@ namespace Obmevia.Updating
 
         private void ReplaceTextContents(string from, string to)
         {
-            from = from.TrimEnd('/', '\\') + "\\";
+            from = from.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             foreach (var fileFrom in Directory.GetFiles(from, "*.*", SearchOption.AllDirectories))
             {
                 var partialFileName = fileFrom.Substring(from.Length);
@@ -145,7 +145,9 @@ namespace Obmevia.Updating
                 return;
             var bytes = File.ReadAllBytes(destFile);
             var encoding = GetProperEncoding(replacement.Encoding, bytes);
-            var content = encoding.GetString(bytes);
+            var preamble = encoding.GetPreamble();
+            var skip = bytes.StartsWith(preamble) ? preamble.Length : 0;
+            var content = encoding.GetString(bytes, skip, bytes.Length - skip);
             foreach (var rep in replacement.Replacements)
             {
                 content = Regex.Replace(content, rep.Regex, rep.ReplaceWith);

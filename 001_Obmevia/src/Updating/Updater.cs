@@ -171,13 +171,13 @@ namespace Obmevia.Updating
 
         private bool CleanDestFolder(VPath folder)
         {
-            bool empty = false;
+            bool kept = false;
 
             foreach (var file in _dest.GetFiles(folder).AsList())
             {
                 if (ShouldKeep(file))
                 {
-                    empty = true;
+                    kept = true;
                     _logger.LogInformation(new EventId(31), "File {file} keeped", file);
                     continue;
                 }
@@ -199,19 +199,20 @@ namespace Obmevia.Updating
             {
                 if (ShouldKeep(subFolder))
                 {
-                    empty = true;
+                    kept = true;
                     _logger.LogInformation(new EventId(32), "Folder {folder} keeped", subFolder);
                     continue;
                 }
 
-                var subFolderIsEmpty = CleanDestFolder(subFolder);
-                if (!subFolderIsEmpty)
+                var subFolderKept = CleanDestFolder(subFolder);
+                kept |= subFolderKept;
+                if (!subFolderKept)
                 {
                     DeleteEntry(_dest, subFolder);
                 }
             }
 
-            return empty;
+            return kept;
         }
 
 
