@@ -1,6 +1,3 @@
-// Held out until issue 7 brings Sequences/ into the build: once the line
-// <Compile Remove="src/Sequences/FileSequenceManager.cs" /> is gone, delete the #if/#endif pair.
-#if FILE_SEQUENCE_MANAGER
 using Obmevia.Sequences;
 using Obmevia.Vfs;
 using Obmevia.Vfs.Implementions;
@@ -32,4 +29,3 @@ public class FileSequenceTests : IDisposable
         Assert.Equal(1, again.Get("new").Next());
     }
 }
-#endif
