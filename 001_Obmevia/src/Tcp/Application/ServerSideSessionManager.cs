@@ -137,8 +137,8 @@ namespace Obmevia.Tcp.Application
                     return;
                 }
 
-                var maxIdleMs = (int) this.MaxIdleTime.TotalMilliseconds;
-                if (maxIdleMs <= 1)
+                var maxIdleTicks = this.MaxIdleTime.Ticks;
+                if (maxIdleTicks <= 1)
                 {
                     return;
                 }
@@ -149,7 +149,7 @@ namespace Obmevia.Tcp.Application
                 }
 
                 var passed = DateTime.UtcNow.Ticks - session.LastActiveTickCount;
-                var dueTime = maxIdleMs - passed;
+                var dueTime = maxIdleTicks - passed;
                 if (dueTime <= 0)
                 {
                     await this.OnIdleTimeUp(session).ConfigureAwait(false);
@@ -266,7 +266,6 @@ namespace Obmevia.Tcp.Application
                 {
                     this._log.LogTrace(24, "未能接受会话");
                     await this.ClearListeningStatus().ConfigureAwait(false);
-                    this.RestartLater().FireAndForget();
                     continue;
                 }
                 

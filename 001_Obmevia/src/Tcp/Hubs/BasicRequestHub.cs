@@ -151,14 +151,14 @@ namespace Obmevia.Tcp.Hubs
             }
             if (reply.GetType() != record.Reply.Type) throw new LocalProtocolException(string.Format("Reply should be of type {0}.", record.Reply.Type));
 
-            var replyBytes = _serializer.BytesFromObject(reply, record.Reply.Type);
+            var callbackReply = reply as ICallbackReply<TSession>;
+            var replyBytes = _serializer.BytesFromObject(callbackReply != null ? callbackReply.Value : reply, record.Reply.Type);
             var sendBytes = new byte[replyBytes.Length + 4];
             NetworkBytes.FromInt32(record.Reply.TypeId).CopyTo(sendBytes, 0);
             Buffer.BlockCopy(replyBytes, 0, sendBytes, 4, replyBytes.Length);
 
             await recieved.SendReply(sendBytes).ConfigureAwait(false);
 
-            var callbackReply = reply as ICallbackReply<TSession>;
             if (callbackReply?.ReplySentCallback != null)
                 callbackReply.ReplySentCallback(session);
 
@@ -171,7 +171,7 @@ namespace Obmevia.Tcp.Hubs
 
             var prop = RequestHubHelper.TaskResultGetters.GetOrAdd(reply.GetType(),
                                                                    type =>
-                                                                   MemberDelegator.PropertyGetter(type.GetTypeInfo().GetDeclaredProperty("Result")));
+                                                                   MemberDelegator.PropertyGetter(type.GetRuntimeProperty("Result")));
             reply = prop(reply);
             return reply;
         }

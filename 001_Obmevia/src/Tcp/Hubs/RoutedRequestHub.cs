@@ -226,7 +226,7 @@ namespace Obmevia.Tcp.Hubs
 		private async Task<object> AwaitReplyTask(object reply)
 		{
 			await ((Task)reply).ConfigureAwait(false);
-			var getProperty = RequestHubHelper.TaskResultGetters.GetOrAdd(reply.GetType(), type => MemberDelegator.PropertyGetter(type.GetTypeInfo().GetDeclaredProperty(nameof(Task<object>.Result))));
+			var getProperty = RequestHubHelper.TaskResultGetters.GetOrAdd(reply.GetType(), type => MemberDelegator.PropertyGetter(type.GetRuntimeProperty(nameof(Task<object>.Result))));
 			reply = getProperty(reply);
 			return reply;
 		}

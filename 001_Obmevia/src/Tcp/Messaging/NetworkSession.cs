@@ -135,7 +135,7 @@ namespace Obmevia.Tcp.Messaging
 			LastActiveTickCount = DateTime.UtcNow.Ticks;
 		}
 
-        public override string ToString() => Id.ToString("n");
+        public override string ToString() => Id.ToString();
     }
 
 	public interface IDataTransporter
