@@ -26,22 +26,13 @@ namespace Tests
             _answer = answer;
             for (var i = 0; ; i++)
             {
-                Url = $"http://127.0.0.1:{FreePort()}/";
+                Url = $"http://127.0.0.1:{TcpUtil.FreePort()}/";
                 _listener = new HttpListener();
                 _listener.Prefixes.Add(Url);
                 try { _listener.Start(); break; }
                 catch (HttpListenerException) when (i < 5) { }
             }
             _ = Task.Run(Loop);
-        }
-
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         async Task Loop()
@@ -131,7 +122,7 @@ namespace Tests
             Assert.False(crashed.Success);
             Assert.Equal(FeedbackErrors.ServiceError, crashed.ErrorId);
 
-            var refused = await Invoker($"http://127.0.0.1:{HttpTestServer.FreePort()}/").Get<string>("x");
+            var refused = await Invoker($"http://127.0.0.1:{TcpUtil.FreePort()}/").Get<string>("x");
             Assert.False(refused.Success);
         }
 
