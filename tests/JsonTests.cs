@@ -41,6 +41,13 @@ namespace Tests
         [SerializeName("why")] public int Y { get; private set; }
     }
 
+    public class JsonMemo
+    {
+        [SerializeConstructor]
+        public JsonMemo([SerializeName("body")] string text) { Text = text; }
+        public string Text { get; }
+    }
+
     [SerializeProperty]
     public class JsonCustomProps
     {
@@ -193,6 +200,7 @@ namespace Tests
             Assert.Equal("{\"X\":1,\"why\":2}", p.ToString());
             var q = t.BuildObject<JsonPoint>(p);
             Assert.Equal((1, 2), (q.X, q.Y));
+            Assert.Equal("bye", t.BuildObject<JsonMemo>(StringJsonTransformer.FromString("{body:'bye'}")).Text);
 
             var c = t.ParseObject(new JsonCustomProps { Code = "c", Hidden = "h" });
             Assert.Equal("{\"code\":\"c\"}", c.ToString());
@@ -237,6 +245,7 @@ namespace Tests
             var back = JsonSerialization.FromString<JsonItem>(text);
             Assert.Equal(("Bo", 3), (back.Name, back.Scores.Single()));
             Assert.Equal(new[] { 4, 5 }, (int[])JsonSerialization.FromString("[4, 5]", typeof(int[])));
+            Assert.Equal(new Dictionary<string, object> { ["a"] = 5d, ["b"] = "x" }, JsonSerialization.FromString<Dictionary<string, object>>("{a:5, b:'x'}"));
 
             var s = new JsonSerializer(ObjectJsonTransformer.Create(true), true, true);
             var indented = s.ToString(new JsonPoint(1, 2));

@@ -40,6 +40,22 @@ namespace Tests
     }
 
     [JsonConverter(typeof(JsonNetConverter))]
+    public class SerializationNetSpan
+    {
+        [SerializeConstructor]
+        public SerializationNetSpan(int start, [SerializeName("len")] int length) { Start = start; Length = length; }
+        public int Start { get; private set; }
+        [SerializeName("len")] public int Length { get; private set; }
+    }
+
+    [JsonConverter(typeof(JsonNetConverter))]
+    public class SerializationNetBag
+    {
+        [SerializeConstructor] public SerializationNetBag(IDictionary<string, int> items) { Items = items; }
+        public IDictionary<string, int> Items { get; }
+    }
+
+    [JsonConverter(typeof(JsonNetConverter))]
     public class SerializationNetTag
     {
         public string Text { get; set; }
@@ -85,6 +101,9 @@ namespace Tests
             Assert.Equal((5, 0), (p.X, p.Y));
             Assert.Throws<FormatException>(() => JsonConvert.DeserializeObject<SerializationNetPoint>("[1]"));
             Assert.Throws<FormatException>(() => JsonConvert.DeserializeObject<SerializationNetItem>("5"));
+            Assert.Null(JsonConvert.DeserializeObject<SerializationNetItem>("{\"Point\":null}").Point);
+            Assert.Equal(3, JsonConvert.DeserializeObject<SerializationNetSpan>(JsonConvert.SerializeObject(new SerializationNetSpan(1, 3))).Length);
+            Assert.Equal(2, JsonConvert.DeserializeObject<SerializationNetBag>("{\"a\":2}").Items["a"]);
 
             var tag = new List<SerializationNetTag> { new SerializationNetTag { Text = "t" } };
             Assert.Equal("[\"t\"]", JsonConvert.SerializeObject(tag));

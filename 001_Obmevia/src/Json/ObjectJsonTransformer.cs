@@ -300,6 +300,7 @@ namespace Obmevia.Json
 					return type.GetDefaultValue();
 
 				var r = TryParsers(type)
+				        ?? (type == typeof(object) ? _data.DirectValue : null)
 				        ?? TryNullable(type)
 				        ?? TryEnum(type)
 				        ?? TryConstructor(type)

@@ -70,7 +70,7 @@ namespace Obmevia.Json
 
             if (obj != null && !_singleDictionaryParameter)
             {
-                var jp = ExtractArgument(obj, parameters[0].Name);
+                var jp = ExtractArgument(obj, parameters.Keys.First());
                 if (jp != null)
                     value = jp.Value;
             }

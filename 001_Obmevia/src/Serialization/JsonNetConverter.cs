@@ -21,6 +21,7 @@ namespace Obmevia.Serialization
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             var serializeType = _cache.GetOrAdd(objectType, t => SerializeTypeFactory.Instance.Create(t));
+            if (reader.TokenType == JsonToken.Null) { return objectType.GetDefaultValue(); }
 
             if (serializeType.BuildObject != null)
             {
@@ -32,7 +33,6 @@ namespace Obmevia.Serialization
                 }
                 else if (buildParameters.Count == 1 && (IsDictionary(buildParameters[0].ParameterType) || reader.TokenType != JsonToken.StartObject))
                 {
-                    if (reader.TokenType == JsonToken.StartObject) { reader.Read(); }
                     parameters = new object[] { serializer.Deserialize(reader, buildParameters[0].ParameterType) };
                 }
                 else
@@ -52,7 +52,7 @@ namespace Obmevia.Serialization
                         object paramValue = null;
                         for (var i = 0; i < buildParameters.Count; i++)
                         {
-                            if (string.Equals(paramName, buildParameters[i].Name, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(paramName, buildParameters.Keys.ElementAt(i), StringComparison.OrdinalIgnoreCase))
                             {
                                 index = i;
                                 reader.Read();
