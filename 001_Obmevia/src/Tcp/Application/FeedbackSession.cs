@@ -27,13 +27,13 @@ namespace Obmevia.Tcp.Application
 		public Task<Feedback<TReply>> SendRequest<TReply>(string route, TimeSpan timeout) => SendRequest<TReply>(route, null, timeout);
 		public Task<Feedback<TReply>> SendRequest<TReply>(string route, object parameters) => SendRequest<TReply>(route, parameters, DefaultTimeout);
 
-		public Task<Feedback<TReply>> SendRequest<TReply>(string route, object parameters, TimeSpan timeout)
+		public async Task<Feedback<TReply>> SendRequest<TReply>(string route, object parameters, TimeSpan timeout)
 		{
 			if (!Active) throw new SessionEndedException(this);
 
 			try
 			{
-				return _hub.SendRequest<Feedback<TReply>>(route, parameters, timeout, (TSession)(object)this);
+				return await _hub.SendRequest<Feedback<TReply>>(route, parameters, timeout, (TSession)(object)this).ConfigureAwait(false);
 			}
 			catch (Exception e)
 			{

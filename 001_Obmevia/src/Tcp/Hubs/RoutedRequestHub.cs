@@ -186,6 +186,10 @@ namespace Obmevia.Tcp.Hubs
 				try
 				{
 					reply = InvokeHandlerAction(handler, action, requestBody);
+					if (reply != null && reply.GetType().HasGenericClassDefination(typeof(Task<>), out _))
+					{
+						reply = await AwaitReplyTask(reply).ConfigureAwait(false);
+					}
 				}
 				catch (Exception ex)
 				{
@@ -198,11 +202,6 @@ namespace Obmevia.Tcp.Hubs
 						throw;
 					}
 				}
-			}
-
-			if (reply != null && reply.GetType().HasGenericClassDefination(typeof(Task<>), out _))
-			{
-				reply = await AwaitReplyTask(reply).ConfigureAwait(false);
 			}
 
 			var callbackReply = reply as ICallbackReply<TSession>;
