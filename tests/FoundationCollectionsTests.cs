@@ -46,6 +46,7 @@ public class FoundationCollectionsTests
         Assert.Equal("a,a1,a2,b", Values(new[] { a, root.Children[1] }.AllSelfAndDescendants(1)));
         Assert.Equal("a,r", Values(a.Children.AllAncestors()));
         Assert.Equal("a2,a", Values(new[] { a.Children[0], root.Children[1] }.AllSiblings()));
+        Assert.Equal("", Values(a.Children.AllSiblings()));
     }
 
     [Fact]
@@ -170,6 +171,8 @@ public class FoundationCollectionsTests
         Assert.True(map.Contains("a") && !map.Contains(2));
         Assert.Equal(new object[] { "a" }, map.Keys.Cast<object>());
         Assert.Throws<ArgumentException>(() => map.Add("a", 0));
+        Assert.Null(map["missing"]);
+        Assert.Throws<ArgumentNullException>(() => map[null]);
 
         var collection = new Collection { 1, "x" };
         var array = new object[3];

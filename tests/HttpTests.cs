@@ -106,6 +106,24 @@ namespace Tests
             Assert.Equal("POST /api/json?k=v&token=t%201 {\"a\":1}", json.Result);
         }
 
+        sealed class PutInvoker() : JsonHttpInvoker((ObjectJsonTransformer)null, NullLoggerFactory.Instance)
+        {
+            protected override HttpRequestMessage BuildRequest(HttpRequestInfo request, RequestContext context)
+            {
+                var message = base.BuildRequest(request, context);
+                message.Method = HttpMethod.Put;
+                return message;
+            }
+        }
+
+        [Fact]
+        public async Task GetResponse_BuildsThroughTheOverridableBuildRequest()
+        {
+            using var server = new HttpTestServer(Echo);
+            var response = await new PutInvoker().GetResponse(new FormRequestInfo { Method = HttpMethod.Get, Url = server.Url + "x" });
+            Assert.Equal("\"PUT /x \"", await response.Content.ReadAsStringAsync());
+        }
+
         [Fact]
         public async Task JsonInvoker_FailureBodyErrorStatusAndRefusedConnection_GiveFailedFeedback()
         {

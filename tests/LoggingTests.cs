@@ -35,10 +35,13 @@ public sealed class LoggingTests : IDisposable
     [Fact]
     public void FileLoggerHonoursItsMinimumLevel()
     {
-        var logger = new FileLoggerProvider(Path.Combine(_dir, "min.log"), null) { MinLogLevel = LogLevel.Warning }.CreateLogger("C");
+        var provider = new FileLoggerProvider(Path.Combine(_dir, "min.log"), null) { MinLogLevel = LogLevel.Warning };
+        using var factory = LoggerFactory.Create(b => b.SetMinimumLevel(LogLevel.Trace).AddProvider(provider));
+        var logger = factory.CreateLogger("C");
         Assert.True(logger.IsEnabled(LogLevel.Warning));
         Assert.True(logger.IsEnabled(LogLevel.Error));
         Assert.False(logger.IsEnabled(LogLevel.Information));
+        logger.LogInformation("below");
         logger.LogError("no suffix");
         Assert.EndsWith("\tC\t0\tno suffix\t", Assert.Single(ReadLog("min.log")));
     }

@@ -154,6 +154,7 @@ public class UpdatingTests : IDisposable
             BeforeUpdateCommands = ["cp \"$1/old.txt\" \"$1/../before.txt\""],
             AfterUpdateCommands = ["cp \"$1/new.txt\" \"$1/../after.txt\""],
         };
+        Assert.StartsWith(@"keep:keep.ini,data/,p/q/kept,\.log$ ", configs.ToString());
         var zip = Pack("v2", M("App", "2.0"), configs, "new.txt", "keep.ini", "sub/new.txt");
         var backup = Path.Combine(_dir, "backup.zip");
         using (var package = Package.FromZipFile(zip))

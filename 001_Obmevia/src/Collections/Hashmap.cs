@@ -21,7 +21,7 @@ namespace Obmevia.Collections
 
         public object this[object key]
         {
-            get => _store[key];
+            get => _store.TryGetValue(key, out var value) ? value : null;
             set => _store[key] = value;
         }
 

@@ -519,7 +519,7 @@ namespace Obmevia.Collections
         /// <returns>兄弟节点的集合。</returns>
         public static IEnumerable<NodeTree<T>> AllSiblings<T>(this IEnumerable<NodeTree<T>> nodes)
         {
-            return nodes.SelectMany(x => x.Siblings()).Distinct();
+            return nodes.SelectMany(x => x.Siblings()).Except(nodes);
         }
 
 

@@ -46,7 +46,7 @@ namespace Obmevia.Http
 
         public Task<HttpResponseMessage> GetResponse(HttpRequestInfo request, RequestContext context = null)
         {
-            var message = request.BuildRequest(context ?? _context);
+            var message = BuildRequest(request, context ?? _context);
             return GetResponse(message);
         }
 

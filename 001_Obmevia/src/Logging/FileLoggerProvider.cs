@@ -53,6 +53,7 @@ namespace Obmevia.Logging
 
             public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
             {
+                if (!IsEnabled(logLevel)) return;
                 var logTime = DateTime.Now;
                 string filePath = _provider._filePath;
                 if (_provider._fileNameTimeFormat.NotNullNorEmpty())

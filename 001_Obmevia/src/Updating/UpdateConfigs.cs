@@ -38,20 +38,7 @@ namespace Obmevia.Updating
             if (KeepOldFiles.NotNullNorEmpty() || KeepOldFolders.NotNullNorEmpty() || KeepOldPatterns.NotNullNorEmpty())
             {
                 sb.Append("keep:");
-                if (KeepOldFiles.NotNullNorEmpty())
-                {
-                    sb.Append(KeepOldFiles.JoinWith(","));
-                }
-
-                if (KeepOldFolders.NotNullNorEmpty())
-                {
-                    sb.Append(KeepOldFolders.JoinWith(","));
-                }
-
-                if (KeepOldPatterns.NotNullNorEmpty())
-                {
-                    sb.Append(KeepOldPatterns.JoinWith(","));
-                }
+                sb.Append(new[] { KeepOldFiles, KeepOldFolders, KeepOldPatterns }.Where(x => x != null).SelectMany(x => x).JoinWith(","));
             }
 
             if (BeforeUpdateCommands.NotNullNorEmpty())

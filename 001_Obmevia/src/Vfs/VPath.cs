@@ -139,7 +139,7 @@ namespace Obmevia.Vfs
     {
       get
       {
-        if (!HasParent) return new string[0];
+        if (IsFile && !HasParent) return new string[0];
 
         // A file contributes only its parent's segments; empty entries from leading or trailing
         // separators are removed.
