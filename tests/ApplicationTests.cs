@@ -18,6 +18,7 @@ namespace Tests
             Assert.Equal(0, new Feedback("x", errors, 0).ErrorId);
 
             Assert.Equal(fieldErrors, new Feedback("bad", new Dictionary<string, string> { ["name"] = "required" }));
+            Assert.Equal(fieldErrors.GetHashCode(), new Feedback("bad", new Dictionary<string, string> { ["name"] = "required" }).GetHashCode());
             Assert.NotEqual(fieldErrors, new Feedback("bad", new Dictionary<string, string> { ["name"] = "other" }));
             Assert.NotEqual(new Feedback(), (Feedback)new Feedback<int>(0));
             Assert.Equal("(440: Parameter invalid, Error=bad, Errors = (name=required))", fieldErrors.ToString());

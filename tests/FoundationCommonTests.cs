@@ -20,6 +20,8 @@ public enum FoundationPerm : byte
 [DefaultValue("Green")]
 public enum FoundationColor { Red = 1, Green = 2, Blue = 3 }
 
+public enum FoundationSize { [Title("S")] Small = 1, [Title("T")] Tiny = 1 }
+
 public class FoundationCommonTests
 {
     [Fact]
@@ -45,7 +47,8 @@ public class FoundationCommonTests
         Assert.False(EnumExtensions.HasFlag(rw, FoundationPerm.Write | FoundationPerm.Exec));
         Assert.Null(((FoundationPerm?)null).HasFlag(FoundationPerm.Read));
         Assert.Equal(FoundationPerm.Write, rw.RemoveFlags(FoundationPerm.Read));
-        Assert.Equal(FoundationPerm.Write | FoundationPerm.Exec, FoundationPerm.Read.ToggleFlags(FoundationPerm.Read | FoundationPerm.Write | FoundationPerm.Exec));
+        Assert.Equal(FoundationPerm.Read | FoundationPerm.Write | FoundationPerm.Exec, FoundationPerm.Read.ToggleFlags(FoundationPerm.Read | FoundationPerm.Write | FoundationPerm.Exec));
+        Assert.Equal(FoundationPerm.Exec, (FoundationPerm.Exec | FoundationPerm.ReadWrite).ToggleFlags(FoundationPerm.ReadWrite));
         Assert.Equal(new[] { FoundationPerm.None, FoundationPerm.Read, FoundationPerm.Write, FoundationPerm.ReadWrite }, rw.SplitFlags());
     }
 
@@ -95,6 +98,7 @@ public class FoundationCommonTests
         Assert.Throws<ArgumentOutOfRangeException>(() => IntegerHelper.ParseBase36String("2S"));
         Assert.Equal("value", Assert.Throws<ArgumentEmptyException>(() => IntegerHelper.ParseBase36String("")).ParamName);
         Assert.False(IntegerHelper.TryParseBase36String("x!", out var r));
+        Assert.False(IntegerHelper.TryParseBase36String("zzzzzzzzzzzzzz", out _));
         Assert.Equal(0, r);
         Assert.False(IntegerHelper.TryParseBaseNString("1", null, out _));
     }
@@ -215,6 +219,7 @@ public class FoundationCommonTests
         Assert.Null(AnnotationManager.GetTitleForEnum(FoundationPerm.Exec));
         Assert.Null(AnnotationManager.GetTitleForEnum((FoundationPerm?)null));
         Assert.Null(AnnotationManager.GetTitleForEnum((FoundationColor)42));
+        Assert.Equal("T", AnnotationManager.GetTitleForEnum(FoundationSize.Small));
     }
 
     [Fact]

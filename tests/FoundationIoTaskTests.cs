@@ -47,8 +47,12 @@ public class FoundationIoTaskTests
     {
         var stream = new MemoryStream();
         stream.WriteAllText("héllo", CommonEncodings.UTF8NoBOM);
-        Assert.Equal(Encoding.UTF8.GetBytes("héllo"), stream.ReadToEnd());
+        stream.Position = 1;
+        Assert.Equal(Encoding.UTF8.GetBytes("éllo"), stream.ReadToEnd());
+        stream.Position = 1;
+        Assert.Equal(Encoding.UTF8.GetBytes("éllo"), await stream.ReadToEndAsync());
         stream.Position = 0;
+        Assert.Equal(Encoding.UTF8.GetBytes("héllo"), stream.ReadToEnd());
         Assert.Equal("héllo", stream.ReadAllText());
 
         var data = Enumerable.Range(0, 10).Select(x => (byte)x).ToArray();

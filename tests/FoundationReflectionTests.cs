@@ -67,6 +67,7 @@ public class FoundationReflectionTests
     {
         public int Field;
         public static string StaticField = "s";
+        public static int Shared { get; set; }
         public int Value { get; set; }
         public int WriteOnly { set { } }
         public Sample() { }
@@ -84,6 +85,8 @@ public class FoundationReflectionTests
         Assert.Equal(5, MemberDelegator.PropertyGetter(value)(sample));
         MemberDelegator.PropertySetter(value)(sample, 8);
         Assert.Equal(8, sample.Value);
+        MemberDelegator.PropertySetter(typeof(Sample).GetProperty("Shared"))(null, 3);
+        Assert.Equal(3, MemberDelegator.PropertyGetter(typeof(Sample).GetProperty("Shared"))(null));
         Assert.Null(MemberDelegator.PropertyGetter(typeof(Sample).GetProperty("WriteOnly")));
         Assert.Null(MemberDelegator.PropertySetter(typeof(Derived).GetProperty("ReadOnly")));
     }

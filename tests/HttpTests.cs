@@ -78,6 +78,7 @@ namespace Tests
         static (int, string) Echo(string method, string url, NameValueCollection q, string body)
             => url.StartsWith("/api/fail") ? (200, "{\"errorId\":430,\"error\":\"missing\",\"errors\":{\"id\":\"unknown\"}}")
              : url.StartsWith("/api/crash") ? (500, "oops")
+             : url.StartsWith("/api/gone") ? (404, "no")
              : (200, JsonConvert.SerializeObject($"{method} {url} {body}"));
 
         static JsonHttpInvoker Invoker(string baseUrl, ILoggerFactory logger = null)
@@ -139,6 +140,7 @@ namespace Tests
             var crashed = await inv.Post<string>("crash");
             Assert.False(crashed.Success);
             Assert.Equal(FeedbackErrors.ServiceError, crashed.ErrorId);
+            Assert.Equal(430, (await inv.Get<string>("gone")).ErrorId);
 
             var refused = await Invoker($"http://127.0.0.1:{TcpUtil.FreePort()}/").Get<string>("x");
             Assert.False(refused.Success);
@@ -231,6 +233,7 @@ namespace Tests
             var form = new ContentBuilder().AddParameter("a", "1 2").AddParameters(new { b = new[] { "x" } }).GetContent();
             Assert.Equal("a=1+2&b%5B0%5D=x", await form.ReadAsStringAsync());
             Assert.Empty(await new ContentBuilder().GetContent().ReadAsByteArrayAsync());
+            Assert.Contains("name=\"f\"\r\n\r\nhi", await new ContentBuilder().AddFile("f", null, Encoding.UTF8.GetBytes("hi")).AddFile(null, null, new byte[0]).GetContent().ReadAsStringAsync());
 
             var context = new RequestContext { BaseUrl = "http://h" };
             var get = new FormRequestInfo { Method = HttpMethod.Get, Url = "g", Parameters = RequestParameterCollection.Extract(new { p = "v" }) }.BuildRequest(context);

@@ -71,6 +71,8 @@ public class JobsTests
             return items.Select(x => x.Length).ToArray(); // null item throws
         }
         protected override int ExceptionResult() => -2;
+        public bool Rethrow;
+        protected override bool OnException(Exception e, IServiceProvider sp) => !Rethrow;
     }
 
     static async Task<IHost> Start(Action<JobOptions> jobs)
@@ -211,6 +213,8 @@ public class JobsTests
         Assert.Equal(new[] { 0, 0 }, await jobs.Enqueue<Lengths, string, int>(new[] { "y", "z" }, TimeSpan.FromMilliseconds(30)));
         gate.SetResult();
         Assert.Equal(new[] { 4 }, await busy);
+        job.Rethrow = true;
+        await Assert.ThrowsAsync<NullReferenceException>(() => jobs.Enqueue<Lengths, string, int>(new string[] { null }).WaitAsync(TimeSpan.FromSeconds(5)));
         await host.StopAsync();
     }
 }

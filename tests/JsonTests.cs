@@ -215,6 +215,8 @@ namespace Tests
             Assert.Equal("[{\"Key\":\"1\",\"Value\":1},{\"Key\":\"1\",\"Value\":2}]", t.ParseObject(d).ToString());
             var h = new System.Collections.Hashtable { [JsonShade.Red] = 1 };
             Assert.Equal("{\"Red\":1}", t.ParseObject(h).ToString());
+            Assert.Equal("a", t.BuildObject<System.Collections.Hashtable>(t.ParseObject(new System.Collections.Hashtable { [1] = "a" }))[1d]);
+            Assert.Equal(new System.Collections.ArrayList { "x", 2d }, t.BuildObject<System.Collections.ArrayList>(t.ParseObject(new System.Collections.ArrayList { "x", 2 })));
         }
 
         [Fact]
@@ -264,7 +266,8 @@ namespace Tests
             Assert.Equal(new[] { "", "true" }, back.Words);
             Assert.Null(back.Scores);
 
-            var tree = StringJsonTransformer.FromString("[{a: 'x:s', b: [1, null, true, {}], c: {d: false, e: -0.5}}, '', 2.5, []]");
+            var tree = StringJsonTransformer.FromString("[{a: 'x:s', b: [1, null, true, {}], c: {d: false, e: -0.5}}, '', '  ', 2.5, []]");
+            Assert.Equal(tree.ToString(), XmlJsonTransformer.FromXmlString(XmlJsonTransformer.ToXmlString(tree, XmlJsonTransformer.ReadableSettings)).ToString());
             var culture = System.Globalization.CultureInfo.CurrentCulture;
             System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try

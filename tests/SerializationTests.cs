@@ -77,6 +77,7 @@ namespace Tests
             Assert.Equal(("Al", 9), (o.FirstName, o.ZipCode));
 
             Assert.Equal("BigCity", new SerializeNameAttribute().GetSerializeName("BigCity"));
+            Assert.Equal("_BigCity", new SerializeNameAttribute { SerializedPrefix = "_" }.GetSerializeName("BigCity"));
             Assert.Equal("BIG_CITY", new SerializeNameAttribute(KnownIdentifierStyle.UpperSnakeCase).GetSerializeName("BigCity"));
             Assert.Equal("_bigCity", new SerializeNameAttribute(KnownIdentifierStyle.CamelCase) { SerializedPrefix = "_" }.GetSerializeName("BigCity"));
             Assert.Equal("BigCity", new SerializeNameAttribute(KnownIdentifierStyle.PascalCase) { ObjectSeperator = '_', ObjectFirstChar = CharCase.Lower, ObjectWordFirstChar = CharCase.Lower }.GetSerializeName("big_city"));

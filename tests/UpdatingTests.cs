@@ -193,6 +193,12 @@ public class UpdatingTests : IDisposable
         Assert.Throws<ArgumentException>(() => Update(Pack("fail", M("App", "3.0"), new UpdateConfigs { AfterUpdateCommands = ["exit 3"] })));
         Assert.False(File.Exists(Path.Combine(app, "a.txt")));
         Assert.True(File.Exists(Path.Combine(app, "update-configs")));
+
+        File.CreateSymbolicLink(Path.Combine(app, "dangling"), Path.Combine(_dir, "nowhere"));
+        var backup = Path.Combine(_dir, "b.zip");
+        using (var package = Package.FromZipFile(Pack("v4", M("App", "3.0"))))
+            Assert.ThrowsAny<IOException>(() => Updater.Update(app, package, _env, _dir, backup));
+        using (ZipFile.OpenRead(backup)) { }
     }
 
     [Fact]
@@ -230,7 +236,8 @@ public class UpdatingTests : IDisposable
 
         Make("c/commands/unzip.sh", "mkdir -p \"$2/d\" && cp \"$1\" \"$2/d/in.zip\"");
         Make("c/commands/zip.sh", "ls -R \"$1\" > \"$2\"");
-        new PackageTransformer(input, output, Path.Combine(_dir, "c"), _env, temp).Transform();
-        Assert.Contains("in.zip", File.ReadAllText(output));
+        var spaced = Directory.CreateDirectory(Path.Combine(_dir, "tmp 2")).FullName;
+        new PackageTransformer(input, output + " 2", Path.Combine(_dir, "c"), _env, spaced).Transform();
+        Assert.Contains("in.zip", File.ReadAllText(output + " 2"));
     }
 }

@@ -25,6 +25,7 @@ public class VfsTests : IDisposable
         Assert.Equal(dir, file.ParentPath);
         Assert.Equal(new[] { "a", "b" }, file.DirectorySegments);
         Assert.Equal(P("cache/"), P("cache/").Normalize());
+        Assert.Equal((P("../a/"), P("/a.txt")), (P("x/../../a/").Normalize(), P("/../a.txt").Normalize()));
         Assert.Equal(P("/a/b/d.md"), file.ChangeExtension("md"));
         Assert.Equal(P("x/d.md"), P("x/d.txt").ChangeExtension(".md"));
         Assert.True(P("/a/").IsAncestorOf(file) && file.IsDescendantOf(VPath.Root));

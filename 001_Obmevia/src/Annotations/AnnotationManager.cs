@@ -133,13 +133,13 @@ namespace Obmevia.Annotations
 						var attr = field.GetCustomAttributes(typeof(DescriptionAttribute), true).Cast<DescriptionAttribute>().FirstOrDefault();
 						if (attr != null)
 						{
-							(_descriptions ?? (_descriptions = new Dictionary<T, string>())).Add(value.Value, attr.Description);
+							(_descriptions ?? (_descriptions = new Dictionary<T, string>()))[value.Value] = attr.Description;
 						}
 
 						var titleAttr = field.GetCustomAttributes(typeof(TitleAttribute), true).Cast<TitleAttribute>().FirstOrDefault();
 						if (titleAttr != null)
 						{
-							(_titles ?? (_titles = new Dictionary<T, string>())).Add(value.Value, titleAttr.Title);
+							(_titles ?? (_titles = new Dictionary<T, string>()))[value.Value] = titleAttr.Title;
 						}
 					}
 				}

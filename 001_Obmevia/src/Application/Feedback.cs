@@ -78,7 +78,7 @@ namespace Obmevia.Application
                    && _errorId == other._errorId;
         }
         public override bool Equals(object obj) => Equals(obj as Feedback);
-        public override int GetHashCode() => (_error ?? "").GetHashCode() ^ _errors.GetHashCode() ^ _errorId;
+        public override int GetHashCode() => (_error ?? "").GetHashCode() ^ _errors.Count ^ _errorId;
         public override string ToString()
         {
             if (Success) return $"({ErrorId}: Success)";

@@ -73,9 +73,9 @@ namespace Obmevia.Common {
         public static T ToggleFlags<T>(this T value, T flags) where T : struct, Enum {
             var flagValue = EnumTraits<T>.ToLong(flags);
             var originValue = EnumTraits<T>.ToLong(value);
-            // XOR flips each bit on its own: with flags Read|Write and value Read, the result is
-            // Write.
-            return EnumTraits<T>.FromLong(originValue ^ flagValue);
+            // All flags set clears them all; otherwise all are set: with flags Read|Write and value
+            // Read, the result is Read|Write.
+            return EnumTraits<T>.FromLong((originValue & flagValue) == flagValue ? originValue & ~flagValue : originValue | flagValue);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Obmevia.Common {
             var type = typeof(TEnum);
 
             _values = (TEnum[])Enum.GetValues(typeof(TEnum));
-            _names = _values.Select(x => Enum.GetName(typeof(TEnum), x)).ToArray();
+            _names = Enum.GetNames(typeof(TEnum));
             _valuesSet = new HashSet<TEnum>(_values);
 
             var ls = _values.Select(ToLong).ToList();

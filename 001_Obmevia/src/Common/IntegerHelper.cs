@@ -100,6 +100,8 @@ namespace Obmevia.Common {
                 var index = list.IndexOf(value[i]);
                 if (index < 0)
                     throw new ArgumentOutOfRangeException(nameof(value));
+                if (quotient > (long.MaxValue - index) / n)
+                    throw new ArgumentOutOfRangeException(nameof(value));
                 // "2s" gives 0*36+2 = 2, then 2*36+28 = 100.
                 quotient = quotient * n + index;
                 i++;

@@ -31,7 +31,13 @@ namespace Obmevia.Http
                 var f = file.FileName;
                 if (f != null)
                     f = $"\"{f}\"";
-                content.Add(new StreamContent(file.DataStream), p, f!);
+                var stream = new StreamContent(file.DataStream);
+                if (p == null)
+                    content.Add(stream);
+                else if (f == null)
+                    content.Add(stream, p);
+                else
+                    content.Add(stream, p, f);
             }
 
             foreach (var parameter in parameters)

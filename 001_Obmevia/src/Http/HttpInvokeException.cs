@@ -13,5 +13,7 @@ namespace Obmevia.Http
         }
 
         public String? Recieved => _recieved;
+
+        public System.Net.HttpStatusCode? StatusCode { get; set; }
     }
 }

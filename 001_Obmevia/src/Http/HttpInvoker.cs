@@ -171,6 +171,9 @@ namespace Obmevia.Http
                     }
                 }
 
+                if (httpException.StatusCode != null)
+                    feedback = ErrorIdFromHttpStatusCode(httpException.StatusCode.Value);
+
                 if (httpException.InnerException is FormatException)
                 {
                     feedback = 514;
@@ -213,17 +216,19 @@ namespace Obmevia.Http
             }
             catch (HttpRequestException ex)
             {
-                throw new HttpInvokeException("获取了失败的回应", content, ex);
+                throw new HttpInvokeException("获取了失败的回应", content, ex) { StatusCode = response.StatusCode };
             }
 
             return null;
         }
 
-        protected static int ErrorIdFromHttpStatusCode(HttpWebResponse response)
+        protected static int ErrorIdFromHttpStatusCode(HttpWebResponse response) => ErrorIdFromHttpStatusCode(response.StatusCode);
+
+        protected static int ErrorIdFromHttpStatusCode(HttpStatusCode statusCode)
         {
             int ret = 500;
 
-            switch (response.StatusCode)
+            switch (statusCode)
             {
                 case HttpStatusCode.Unauthorized:
                 case HttpStatusCode.ProxyAuthenticationRequired:
@@ -271,7 +276,7 @@ namespace Obmevia.Http
                     break;
 
                 default:
-                    var httpStatusCode = (int) response.StatusCode;
+                    var httpStatusCode = (int) statusCode;
                     if (httpStatusCode >= 300 && httpStatusCode < 500)
                         ret = 400;
                     else if (httpStatusCode >= 500 && httpStatusCode < 600)

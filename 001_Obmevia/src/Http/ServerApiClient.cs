@@ -127,7 +127,9 @@ namespace Obmevia.Http
 				.OrderBy(x => x.Key)
 				.Select(x => x.Key + "=" + x.Value));
 
-			string hash = string.Join("", _md5.ComputeHash(Encoding.UTF8.GetBytes(forSign + body + _config.AppSecret)).Select(x => x.ToString("x2")));
+			string hash;
+			lock (_md5)
+				hash = string.Join("", _md5.ComputeHash(Encoding.UTF8.GetBytes(forSign + body + _config.AppSecret)).Select(x => x.ToString("x2")));
 			query["_hash"] = hash;
 
 			string querystring = _config.RootUrl + url + (url.IndexOf('?') >= 0 ? '&' : '?') +

@@ -66,7 +66,7 @@ namespace Obmevia.IO
         public static Byte[] ReadToEnd(this Stream stream, Int32 bufferSize = 4096)
         {
             var ms = stream as MemoryStream;
-            if (ms == null)
+            if (ms == null || ms.Position != 0)
             {
                 ms = new MemoryStream();
                 var buffer = new Byte[bufferSize];
@@ -84,7 +84,7 @@ namespace Obmevia.IO
         public static async Task<Byte[]> ReadToEndAsync(this Stream stream, Int32 bufferSize = 4096)
         {
             var ms = stream as MemoryStream;
-            if (ms == null)
+            if (ms == null || ms.Position != 0)
             {
                 ms = new MemoryStream();
                 var buffer = new Byte[bufferSize];

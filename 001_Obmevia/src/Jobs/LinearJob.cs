@@ -94,6 +94,7 @@ namespace Obmevia.Jobs
                 {
                     if (!OnException(e, scope.ServiceProvider))
                     {
+                        entries.ForEach(x => x.Tcs.TrySetException(e));
                         throw;
                     }
 

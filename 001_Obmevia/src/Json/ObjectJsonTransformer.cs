@@ -515,18 +515,31 @@ namespace Obmevia.Json
 				return null;
 			}
 
-			private  static object TryArray_Array_ArrayList(JsonArray array, Type type)
+			private object TryArray_Array_ArrayList(JsonArray array, Type type)
 			{
 				var ienm2 = type == typeof(IEnumerable) ? type : type.GetTypeInfo().ImplementedInterfaces.FirstOrDefault(x => x.Name == "IEnumerable");
 				if (ienm2 != null)
 				{
+					// A non-generic dictionary written as Key/Value pairs, or a non-generic list, is built as its own type.
+					if (typeof(IDictionary).IsAssignableFrom(type))
+					{
+						var dictionary = (IDictionary)CreateInstance(type.GetTypeInfo().IsInterface ? typeof(Hashmap) : type);
+						foreach (JsonObject pair in array.Elements)
+							dictionary.Add(pair.Member("Key").DirectValue, pair.Member("Value").DirectValue);
+						return dictionary;
+					}
+
+					var list = typeof(IList).IsAssignableFrom(type) ? (IList)CreateInstance(type.GetTypeInfo().IsInterface ? typeof(ArrayList) : type) : null;
 					var acnm = new Obmevia.Collections.Collection();
 					foreach (var e in array.Elements)
 					{
-						acnm.Add(e.DirectValue);
+						if (list != null)
+							list.Add(e.DirectValue);
+						else
+							acnm.Add(e.DirectValue);
 					}
 
-					return acnm;
+					return list ?? (object)acnm;
 				}
 
 				return null;

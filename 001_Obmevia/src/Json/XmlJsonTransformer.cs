@@ -218,7 +218,7 @@ namespace Obmevia.Json
                     CloseInput = false,
                     ConformanceLevel = ConformanceLevel.Fragment,
                     IgnoreComments = true,
-                    IgnoreWhitespace = true,
+                    IgnoreWhitespace = false,
                     IgnoreProcessingInstructions = true
                 };
                 _reader = XmlReader.Create(new StringReader(xml), settings);
@@ -229,12 +229,23 @@ namespace Obmevia.Json
                 return ReadElement(false, out var key);
             }
 
+            // Whitespace is kept for string values; between elements it is skipped here.
+            private bool ReadNode()
+            {
+                while (_reader.Read())
+                {
+                    if (_reader.NodeType != XmlNodeType.Whitespace && _reader.NodeType != XmlNodeType.SignificantWhitespace)
+                        return true;
+                }
+                return false;
+            }
+
             private JsonValue ReadElement(bool skipRead, out string key)
             {
                 key = null;
                 if (!skipRead)
                 {
-                    if (!_reader.Read())
+                    if (!ReadNode())
                     {
                         return null;
                     }
@@ -304,7 +315,7 @@ namespace Obmevia.Json
                         }
 
                         if(!isEmptyElement)
-                        while (_reader.Read())
+                        while (ReadNode())
                         {
                             if (_reader.NodeType == XmlNodeType.EndElement)
                             {
@@ -322,7 +333,7 @@ namespace Obmevia.Json
                         var o = new JsonArray();
 
                             if(!isEmptyElement)
-                        while (_reader.Read())
+                        while (ReadNode())
                         {
                             if (_reader.NodeType == XmlNodeType.EndElement)
                             {
@@ -339,7 +350,7 @@ namespace Obmevia.Json
                     {
                         if (!isEmptyElement)
                         {
-                            if (!_reader.Read() || _reader.NodeType != XmlNodeType.EndElement)
+                            if (!ReadNode() || _reader.NodeType != XmlNodeType.EndElement)
                             {
                                 throw new InvalidOperationException();
                             }
@@ -350,7 +361,7 @@ namespace Obmevia.Json
                     {
                         if (!isEmptyElement)
                         {
-                            if (!_reader.Read() || _reader.NodeType != XmlNodeType.EndElement)
+                            if (!ReadNode() || _reader.NodeType != XmlNodeType.EndElement)
                             {
                                 throw new InvalidOperationException();
                             }
@@ -361,7 +372,7 @@ namespace Obmevia.Json
                     {
                         if (!isEmptyElement)
                         {
-                            if (!_reader.Read() || _reader.NodeType != XmlNodeType.EndElement)
+                            if (!ReadNode() || _reader.NodeType != XmlNodeType.EndElement)
                             {
                                 throw new InvalidOperationException();
                             }
@@ -382,6 +393,8 @@ namespace Obmevia.Json
                             {
                                 case XmlNodeType.Text:
                                 case XmlNodeType.CDATA:
+                                case XmlNodeType.Whitespace:
+                                case XmlNodeType.SignificantWhitespace:
                                     s += _reader.Value;
                                     break;
                                 case XmlNodeType.EndElement:

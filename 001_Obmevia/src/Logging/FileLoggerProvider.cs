@@ -73,7 +73,8 @@ namespace Obmevia.Logging
                 if (exception != null)
                     mainput += $"{exception.GetType().FullName}\t{exception.ToDetailedString()}" + Environment.NewLine;
 
-                File.AppendAllText(filePath, mainput, Encoding.UTF8);
+                lock (_provider)
+                    File.AppendAllText(filePath, mainput, Encoding.UTF8);
             }
         }
     }

@@ -75,7 +75,7 @@ namespace Obmevia.Reflection
                 list.Add(expression);
             }
 
-            var func = Expression.Lambda<Action<object, object>>(Expression.Block(list), sourceParameter, destParameter).Compile();
+            var func = Expression.Lambda<Action<object, object>>(Expression.Block(list.DefaultIfEmpty(Expression.Empty())), sourceParameter, destParameter).Compile();
             if (readOnlyFields.Count > 0)
             {
                 foreach (var field in readOnlyFields)

@@ -22,7 +22,7 @@ namespace Obmevia.Reflection
             if (property.DeclaringType == null || !property.CanRead) return null;
 
             var target = Expression.Parameter(typeof(object), "x");
-            var castTarget = Expression.Convert(target, property.DeclaringType);
+            var castTarget = property.GetMethod.IsStatic ? null : Expression.Convert(target, property.DeclaringType);
             var value = Expression.Property(castTarget, property);
 
             // The final conversion boxes value-type results so that every property fits
@@ -39,7 +39,7 @@ namespace Obmevia.Reflection
             var target = Expression.Parameter(typeof(object), "x");
             var value = Expression.Parameter(typeof(object), "value");
             var setMethod = property.SetMethod;
-            var castTarget = Expression.Convert(target, property.DeclaringType);
+            var castTarget = setMethod.IsStatic ? null : Expression.Convert(target, property.DeclaringType);
             // Unboxing null into a value-type property throws NullReferenceException when the
             // setter runs.
             var castValue = Expression.Convert(value, property.PropertyType);

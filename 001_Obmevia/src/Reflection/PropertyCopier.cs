@@ -26,7 +26,7 @@ public sealed class PropertyCopier : IEquatable<PropertyCopier>
 
     public static PropertyCopier CreatePartial(Type type, params string[] properties)
     {
-        return new PropertyCopier(type, properties);
+        return new PropertyCopier(type, properties.ToArray());
     }
 
     public static PropertyCopier CreateExclude(Type type, params string[] excludedProperties)
@@ -90,7 +90,7 @@ public sealed class PropertyCopier : IEquatable<PropertyCopier>
             body.Add(copy);
         }
 
-        var block = Expression.Block(body);
+        var block = Expression.Block(body.DefaultIfEmpty(Expression.Empty()));
         var lambda = Expression.Lambda<Action<object, object>>(block, source, dest);
         return lambda.Compile();
     }

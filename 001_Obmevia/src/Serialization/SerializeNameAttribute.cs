@@ -409,7 +409,7 @@ namespace Obmevia.Serialization
             }
             else
             {
-                var objectStyle = GetObjectStyle();
+                var objectStyle = GetObjectStyle() ?? CodeIdentifierStyle.Known(KnownIdentifierStyle.PascalCase);
                 var serializedStyle = GetSerializedStyle();
                 if (objectStyle != null && serializedStyle != null)
                 {

@@ -55,7 +55,7 @@ namespace Obmevia.Updating
             var unzip = Path.Combine(_transformFolder, "commands/unzip" + _environment.BatchFileExtension);
             if (File.Exists(unzip))
             {
-                _environment.RunBatchFile(unzip, _inputFile + " " + _tempFolder);
+                _environment.RunBatchFile(unzip, "\"" + _inputFile + "\" \"" + _tempFolder + "\"");
                 return;
             }
             Directory.Delete(_tempFolder, true);
@@ -198,7 +198,7 @@ namespace Obmevia.Updating
             var zip = Path.Combine(_transformFolder, "commands/zip" + _environment.BatchFileExtension);
             if (File.Exists(zip))
             {
-                _environment.RunBatchFile(zip, _tempFolder + " " + _outputFile);
+                _environment.RunBatchFile(zip, "\"" + _tempFolder + "\" \"" + _outputFile + "\"");
                 return;
             }
             ZipFile.CreateFromDirectory(_tempFolder, _outputFile, CompressionLevel.Optimal, false);

@@ -161,11 +161,16 @@ namespace Obmevia.Updating
                 _backupArchive = new ZipArchive(stream, ZipArchiveMode.Create);
             }
 
-            CleanDestFolder(VPath.Root);
-
-            if (_backupArchive != null)
+            try
             {
-                _backupArchive.Dispose();
+                CleanDestFolder(VPath.Root);
+            }
+            finally
+            {
+                if (_backupArchive != null)
+                {
+                    _backupArchive.Dispose();
+                }
             }
         }
 
@@ -384,7 +389,7 @@ namespace Obmevia.Updating
             var path = Path.Combine(_tempFolder, Guid.NewGuid() + _environment.BatchFileExtension);
             File.WriteAllText(path,cmdText,Encoding.Default);
             _logger.LogInformation(new EventId(71), "Creating batch file {path} with contents: {cmds}", path, cmdText);
-            var executeResult = _environment.RunBatchFile(path, _targetFolder);
+            var executeResult = _environment.RunBatchFile(path, "\"" + _targetFolder + "\"");
             _logger.LogInformation(new EventId(72), "Deleting batch file {path}", path);
             File.Delete(path);
             if (executeResult.ExitCode != 0)

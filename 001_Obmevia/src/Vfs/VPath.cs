@@ -201,7 +201,7 @@ namespace Obmevia.Vfs
 
     public VPath RemoveChild(VPath child)
     {
-      if (!(child.IsRelative && PathText.EndsWith(child.PathText))) throw new ArgumentException("指定的路径不是当前路径的子路径.");
+      if (!(child.IsRelative && PathText.EndsWith(child.PathText) && (PathText.Length == child.PathText.Length || PathText[PathText.Length - child.PathText.Length - 1] == DirectorySeparatorChar))) throw new ArgumentException("指定的路径不是当前路径的子路径.");
 
       return new VPath(PathText.Substring(0, PathText.Length - child.PathText.Length));
     }
@@ -218,7 +218,9 @@ namespace Obmevia.Vfs
 
         if (x == "..")
         {
-          temp.Pop();
+          // Above the start a relative path keeps its '..'; an absolute one stays at the root.
+          if (temp.Count > 0 && temp.Peek() != "..") temp.Pop();
+          else if (IsRelative) temp.Push(x);
           continue;
         }
 

@@ -106,7 +106,7 @@ namespace Obmevia.Tcp.Application
                         await ssl.AuthenticateAsServerAsync(this.ServerCertificate,
                                                             this.ClientCertRequired,
                                                             SslProtocols.None,
-                                                            this.CheckCertRevocation).ConfigureAwait(false);
+                                                            this.CheckCertRevocation).TimeoutAfter(TimeSpan.FromSeconds(30)).ConfigureAwait(false);
                     }
                     catch (AuthenticationException ex)
                     {
@@ -191,6 +191,10 @@ namespace Obmevia.Tcp.Application
                 }
                 catch (ObjectDisposedException)
                 {
+                }
+                finally
+                {
+                    listener.Stop();
                 }
 
                 this._log.LogTrace(107, "已停止监听: {ip}:{port}", this._ip, this._port);

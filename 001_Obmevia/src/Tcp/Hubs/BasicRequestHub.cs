@@ -138,16 +138,16 @@ namespace Obmevia.Tcp.Hubs
             var requestObj = _serializer.ObjectFromBytes(requestBytes, record.Request.Type);
             var reply = record.Handler(requestObj, session);
 
+            Type[] ts;
+            if (reply != null && reply.GetType().HasGenericClassDefination(typeof(Task<>), out ts))
+            {
+                reply = await AwaitReplyTask(reply).ConfigureAwait(false);
+            }
+
             if (reply == null)
             {
                 _log.LogWarning(3, "Invoked handler for request {inTypeId}, reply is null, nothing will be sent to the requester", inTypeId);
                 return true;
-            }
-
-            Type[] ts;
-            if (reply.GetType().HasGenericClassDefination(typeof(Task<>), out ts))
-            {
-                reply = await AwaitReplyTask(reply).ConfigureAwait(false);
             }
             if (reply.GetType() != record.Reply.Type) throw new LocalProtocolException(string.Format("Reply should be of type {0}.", record.Reply.Type));
 
