@@ -261,7 +261,7 @@ namespace Obmevia.Coding
         public override int GetHashCode()
         {
             return _firstChar.GetHashCode() ^ _wordFirstChar.GetHashCode() ^ _normalChar.GetHashCode() ^ _seperator.GetHashCode() ^
-                _prefix?.GetHashCode() ?? 0 ^ _postfix?.GetHashCode() ?? 0;
+                (_prefix?.GetHashCode() ?? 0) ^ (_postfix?.GetHashCode() ?? 0);
         }
 
         /// <summary>

@@ -119,13 +119,13 @@ namespace Obmevia.Http
 				case ulong u:
 					return u.ToString("G");
 				case float f:
-					return f.ToString("G");
+					return f.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
 				case double d:
-					return d.ToString("G");
+					return d.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
 				case decimal d:
-					return d.ToString("G");
+					return d.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
 				case DateTime t:
-					return t.ToString("yyyy/MM/dd HH:mm:ss");
+					return t.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 				case string s1:
 					return s1;
 				case Guid g:

@@ -82,7 +82,7 @@ namespace Obmevia.IO
                     }
                 }
 
-                if (trimEnd && p[p.Length - 1] == '*')
+                if (trimEnd && p.Length > 0 && p[p.Length - 1] == '*')
                     p[p.Length - 1] = _dosStar;
 
                 pattern = p.ToString();

@@ -53,7 +53,7 @@ namespace Obmevia.Json
                                     if (c == '\n')
                                         break;
                                     if (_stream.Eof)
-                                        break;
+                                        return JsonTokenType.Eof;
                                 }
                             }
                             else

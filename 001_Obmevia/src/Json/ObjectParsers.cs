@@ -147,7 +147,10 @@ namespace Obmevia.Json
 
         public JsonValue ParseObject(object o, ParseObject parse)
         {
-            return JsonValue.Number((ulong)o);
+            var v = (ulong)o;
+            if (v > 9007199254740991)
+                return JsonValue.String(v.ToString("d"));
+            return JsonValue.Number(v);
         }
 
         public object BuildObject(JsonValue v, BuildObject build)
