@@ -37,22 +37,22 @@ namespace Obmevia.Application
             }
             else if (_errors.Count > 0)
             {
-                _errorId = 440;
+                _errorId = FeedbackErrors.ParameterInvalid;
             }
             else if (error != null)
             {
-                _errorId = 400;
+                _errorId = FeedbackErrors.RequestError;
             }
             else
             {
-                _errorId = 0;
+                _errorId = FeedbackErrors.None;
             }
         }
 
         public int ErrorId => _errorId;
         public IReadOnlyDictionary<string, string> Errors => _errors;
         public string Error => _error;
-        public bool Success => _errorId == 0;
+        public bool Success => _errorId == FeedbackErrors.None;
         /// <summary>
         /// Marked for the serializer; it projects only Error, Errors and ErrorId.
         /// </summary>

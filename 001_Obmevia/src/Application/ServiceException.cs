@@ -6,7 +6,7 @@ namespace Obmevia.Application
 	{
 		public ServiceException(string message) : this(message, -100) { }
 
-		public ServiceException(string message, int errorId) : this(message, errorId, (Exception)null) { }
+		public ServiceException(string message, int errorId) : this(message, errorId, null) { }
 		
 		public ServiceException(string message, Exception innerException) : this(message, -100, innerException)
 		{

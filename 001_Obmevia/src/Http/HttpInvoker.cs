@@ -123,7 +123,7 @@ namespace Obmevia.Http
         {
             if (exception is HttpInvokeException httpException)
             {
-                var feedback = 500;
+                var errorId = FeedbackErrors.ServiceError;
                 if (httpException.InnerException is HttpRequestException httpRequestException)
                 {
                     if (httpRequestException.InnerException is WebException webException)
@@ -139,47 +139,47 @@ namespace Obmevia.Http
                             case WebExceptionStatus.PipelineFailure:
                             case WebExceptionStatus.NameResolutionFailure:
                             case WebExceptionStatus.RequestProhibitedByProxy:
-                                feedback = 511;
+                                errorId = FeedbackErrors.ConnectionFailed;
                                 break;
 
                             case WebExceptionStatus.ServerProtocolViolation:
-                                feedback = 514;
+                                errorId = FeedbackErrors.ResponseInvalid;
                                 break;
 
                             case WebExceptionStatus.ProtocolError:
                                 if (webException.Response is HttpWebResponse response)
-                                    feedback = ErrorIdFromHttpStatusCode(response);
+                                    errorId = ErrorIdFromHttpStatusCode(response);
                                 break;
 
                             case WebExceptionStatus.Timeout:
                             case WebExceptionStatus.ReceiveFailure:
-                                feedback = 513;
+                                errorId = FeedbackErrors.ResponseRecieveError;
                                 break;
 
                             case WebExceptionStatus.Pending:
                             case WebExceptionStatus.MessageLengthLimitExceeded:
                             case WebExceptionStatus.CacheEntryNotFound:
                             case WebExceptionStatus.RequestProhibitedByCachePolicy:
-                                feedback = 510;
+                                errorId = FeedbackErrors.TransportionFailed;
                                 break;
 
                             case WebExceptionStatus.RequestCanceled:
                             case WebExceptionStatus.SendFailure:
-                                feedback = 512;
+                                errorId = FeedbackErrors.RequestSendError;
                                 break;
                         }
                     }
                 }
 
                 if (httpException.StatusCode != null)
-                    feedback = ErrorIdFromHttpStatusCode(httpException.StatusCode.Value);
+                    errorId = ErrorIdFromHttpStatusCode(httpException.StatusCode.Value);
 
                 if (httpException.InnerException is FormatException)
                 {
-                    feedback = 514;
+                    errorId = FeedbackErrors.ResponseInvalid;
                 }
 
-                result = new Feedback<T>(default(T), httpException.Message, null, feedback);
+                result = new Feedback<T>(default(T), httpException.Message, null, errorId);
                 return true;
             }
 
@@ -226,31 +226,31 @@ namespace Obmevia.Http
 
         protected static int ErrorIdFromHttpStatusCode(HttpStatusCode statusCode)
         {
-            int ret = 500;
+            int ret = FeedbackErrors.ServiceError;
 
             switch (statusCode)
             {
                 case HttpStatusCode.Unauthorized:
                 case HttpStatusCode.ProxyAuthenticationRequired:
-                    ret = 420;
+                    ret = FeedbackErrors.AuthenticationRequired;
                     break;
 
                 case HttpStatusCode.PaymentRequired:
-                    ret = 411;
+                    ret = FeedbackErrors.NotEnoughCredit;
                     break;
 
                 case HttpStatusCode.Forbidden:
-                    ret = 410;
+                    ret = FeedbackErrors.AuthorizationRequired;
                     break;
 
                 case HttpStatusCode.NotFound:
                 case HttpStatusCode.Conflict:
                 case HttpStatusCode.Gone:
-                    ret = 430;
+                    ret = FeedbackErrors.FeatureNotFound;
                     break;
 
                 case HttpStatusCode.RequestTimeout:
-                    ret = 512;
+                    ret = FeedbackErrors.RequestSendError;
                     break;
 
                 case HttpStatusCode.BadRequest:
@@ -264,7 +264,7 @@ namespace Obmevia.Http
                 case HttpStatusCode.RequestedRangeNotSatisfiable:
                 case HttpStatusCode.ExpectationFailed:
                 case HttpStatusCode.HttpVersionNotSupported:
-                    ret = 400;
+                    ret = FeedbackErrors.RequestError;
                     break;
 
                 case HttpStatusCode.InternalServerError:
@@ -272,15 +272,15 @@ namespace Obmevia.Http
                 case HttpStatusCode.BadGateway:
                 case HttpStatusCode.ServiceUnavailable:
                 case HttpStatusCode.GatewayTimeout:
-                    ret = 500;
+                    ret = FeedbackErrors.ServiceError;
                     break;
 
                 default:
                     var httpStatusCode = (int) statusCode;
                     if (httpStatusCode >= 300 && httpStatusCode < 500)
-                        ret = 400;
+                        ret = FeedbackErrors.RequestError;
                     else if (httpStatusCode >= 500 && httpStatusCode < 600)
-                        ret = 500;
+                        ret = FeedbackErrors.ServiceError;
                     break;
             }
 

@@ -98,10 +98,10 @@ namespace Obmevia.Http
                 return await content.ReadAsStringAsync().ConfigureAwait(false);
             }
 
-            var responseStream = await content.ReadAsStreamAsync().ConfigureAwait(false);
+            var contentStream = await content.ReadAsStreamAsync().ConfigureAwait(false);
             var buffer = new byte[maxBytes];
-            var bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
-            responseStream.Position = 0;
+            var bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
+            contentStream.Position = 0;
             var segment = new ArraySegment<byte>(buffer, 0, bytesRead);
             var encoding = GetEncoding(content.Headers, segment);
             encoding.GetDecoder().Reset(); // Reset the decoder state in case the last batch ended in mid-character bytes

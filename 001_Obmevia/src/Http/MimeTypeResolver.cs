@@ -82,8 +82,8 @@ namespace Obmevia.Http
 
         private static Dictionary<string, string> LoadDefaultMapping()
         {
-            var structName = typeof(MimeTypeResolver).Namespace + ".mimes.xml";
-            var stream = typeof(MimeTypeResolver).GetTypeInfo().Assembly.GetManifestResourceStream(structName);
+            var resourceName = typeof(MimeTypeResolver).Namespace + ".mimes.xml";
+            var stream = typeof(MimeTypeResolver).GetTypeInfo().Assembly.GetManifestResourceStream(resourceName);
             return LoadTypes(new System.IO.StreamReader(stream));
         }
 

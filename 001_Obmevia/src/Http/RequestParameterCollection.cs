@@ -95,8 +95,7 @@ namespace Obmevia.Http
 
 		private static string GeneratePrimitiveValue(object value)
 		{
-			var v = value;
-			switch (v)
+			switch (value)
 			{
 				case bool b:
 					return b ? "true" : "false";
@@ -126,8 +125,8 @@ namespace Obmevia.Http
 					return d.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
 				case DateTime t:
 					return t.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-				case string s1:
-					return s1;
+				case string s:
+					return s;
 				case Guid g:
 					return g.ToString();
 				case TimeSpan t:
@@ -138,7 +137,7 @@ namespace Obmevia.Http
 					return u.ToString();
 
 				default:
-					return v.GetType().GetTypeInfo().IsEnum ? v.ToString() : null;
+					return value.GetType().GetTypeInfo().IsEnum ? value.ToString() : null;
 			}
 		}
 	}

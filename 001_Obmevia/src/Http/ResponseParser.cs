@@ -37,7 +37,7 @@ namespace Obmevia.Http
 
 			Feedback feedback = BuildFeedback(responseText, out JsonValue jsonValue);
 			T result;
-			if (feedback.ErrorId == 0)
+			if (feedback.ErrorId == FeedbackErrors.None)
 			{
 				try
 				{

@@ -132,10 +132,8 @@ namespace Obmevia.Http
 				hash = string.Join("", _md5.ComputeHash(Encoding.UTF8.GetBytes(forSign + body + _config.AppSecret)).Select(x => x.ToString("x2")));
 			query["_hash"] = hash;
 
-			string querystring = _config.RootUrl + url + (url.IndexOf('?') >= 0 ? '&' : '?') +
+			return _config.RootUrl + url + (url.IndexOf('?') >= 0 ? '&' : '?') +
 				query.Select(x => Uri.EscapeDataString(x.Key) + "=" + Uri.EscapeDataString(x.Value ?? "")).JoinWith("&");
-
-			return querystring;
 		}
 
 		private JToken PrepareResponse(string response)

@@ -40,13 +40,13 @@ namespace Obmevia.Tcp.Application
 		}
 
 		protected override Task<object> ProcessUnknownRequest(string route, byte[] requestBody) => 
-			Task.FromResult((object)new Feedback($"未找到指定的处理器: {route}", null, 430));
+			Task.FromResult((object)new Feedback($"未找到指定的处理器: {route}", null, FeedbackErrors.FeatureNotFound));
 
 		protected override bool OnHandlerException(Exception exception, RoutedRequestHandler<TSession> handler, RoutedAction action, out object reply)
 		{
 			_log.LogError(-1, exception, "处理请求出错({action})", action);
 
-			var message = new Feedback("处理请求时出错: " + exception.Message, null, 500);
+			var message = new Feedback("处理请求时出错: " + exception.Message, null, FeedbackErrors.ServiceError);
 
 			reply = new CallbackReply<TSession>(message, session => session.End(CloseReason.LocalError));
 			return true;
