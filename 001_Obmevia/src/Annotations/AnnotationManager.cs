@@ -158,8 +158,8 @@ namespace Obmevia.Annotations
 			public static string GetDescription(T value)
 			{
 				if (_descriptions == null) return null;
-				_descriptions.TryGetValue(value, out var title);
-				return title;
+				_descriptions.TryGetValue(value, out var description);
+				return description;
 			}
 		}
 	}

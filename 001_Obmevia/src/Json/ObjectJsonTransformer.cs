@@ -517,8 +517,8 @@ namespace Obmevia.Json
 
 			private object TryArray_Array_ArrayList(JsonArray array, Type type)
 			{
-				var ienm2 = type == typeof(IEnumerable) ? type : type.GetTypeInfo().ImplementedInterfaces.FirstOrDefault(x => x.Name == "IEnumerable");
-				if (ienm2 != null)
+				var enumerableInterface = type == typeof(IEnumerable) ? type : type.GetTypeInfo().ImplementedInterfaces.FirstOrDefault(x => x.Name == "IEnumerable");
+				if (enumerableInterface != null)
 				{
 					// A non-generic dictionary written as Key/Value pairs, or a non-generic list, is built as its own type.
 					if (typeof(IDictionary).IsAssignableFrom(type))
@@ -530,16 +530,16 @@ namespace Obmevia.Json
 					}
 
 					var list = typeof(IList).IsAssignableFrom(type) ? (IList)CreateInstance(type.GetTypeInfo().IsInterface ? typeof(ArrayList) : type) : null;
-					var acnm = new Obmevia.Collections.Collection();
+					var collection = new Obmevia.Collections.Collection();
 					foreach (var e in array.Elements)
 					{
 						if (list != null)
 							list.Add(e.DirectValue);
 						else
-							acnm.Add(e.DirectValue);
+							collection.Add(e.DirectValue);
 					}
 
-					return list ?? (object)acnm;
+					return list ?? (object)collection;
 				}
 
 				return null;
@@ -608,9 +608,9 @@ namespace Obmevia.Json
 
 					foreach (var pair in obj.Members)
 					{
-						var o1 = BuildObjectOfType(JsonValue.String(pair.Key), targs[0]);
-						var o2 = BuildObjectOfType(pair.Value, targs[1]);
-						setValue(dictionary, o1, o2);
+						var key = BuildObjectOfType(JsonValue.String(pair.Key), targs[0]);
+						var value = BuildObjectOfType(pair.Value, targs[1]);
+						setValue(dictionary, key, value);
 					}
 
 					return dictionary;
@@ -628,11 +628,10 @@ namespace Obmevia.Json
 					if (dt.GetTypeInfo().IsInterface)
 						dt = typeof(Hashmap);
 
-					var dictionary = this.CreateInstance(dt);
-					var ddictionary = (IDictionary)dictionary;
+					var dictionary = (IDictionary)this.CreateInstance(dt);
 					foreach (var pair in obj.Members)
 					{
-						ddictionary.Add(pair.Key, pair.Value.DirectValue);
+						dictionary.Add(pair.Key, pair.Value.DirectValue);
 					}
 
 					return dictionary;

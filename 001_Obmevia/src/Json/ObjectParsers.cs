@@ -608,9 +608,9 @@ namespace Obmevia.Json
             if (unixTime != long.MinValue)
             {
                 long nowMilliseconds = DateTime.UtcNow.ToUnixTimestampMillis();
-                long gap1 = Math.Abs(unixTime*1000 - nowMilliseconds);
-                long gap2 = Math.Abs(unixTime - nowMilliseconds);
-                if (gap1 < gap2)
+                long secondsGap = Math.Abs(unixTime*1000 - nowMilliseconds);
+                long millisecondsGap = Math.Abs(unixTime - nowMilliseconds);
+                if (secondsGap < millisecondsGap)
                     return unixTime.FromUnixTimestamp(DateTimeKind.Local);
                 else
                     return unixTime.FromUnixTimestampMillis(DateTimeKind.Local);

@@ -22,8 +22,7 @@ namespace Obmevia.Reflection
 
         public static void Copy<T>(T source, T dest)
         {
-            var type = typeof(T);
-            Copy(source, dest, type);
+            Copy(source, dest, typeof(T));
         }
 
         public static void Copy(object source, object dest, Type type)

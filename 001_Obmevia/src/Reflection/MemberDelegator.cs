@@ -57,9 +57,9 @@ namespace Obmevia.Reflection
             // signature, which lets callers pass null.
             var target = Expression.Parameter(typeof(object), "target");
             var arguments = Expression.Parameter(typeof(object[]), "arguments");
-            var newArray = CreateParameterExpressions(constructor.GetParameters(), arguments);
+            var argumentExpressions = CreateParameterExpressions(constructor.GetParameters(), arguments);
 
-            var lambda = Expression.Lambda<CommonFunc>(Expression.Convert(Expression.New(constructor, newArray), typeof(object)), target, arguments);
+            var lambda = Expression.Lambda<CommonFunc>(Expression.Convert(Expression.New(constructor, argumentExpressions), typeof(object)), target, arguments);
             return lambda.Compile();
         }
 
@@ -71,9 +71,9 @@ namespace Obmevia.Reflection
             var castTarget = method.IsStatic ? null : Expression.Convert(target, method.DeclaringType);
 
             var arguments = Expression.Parameter(typeof(object[]), "arguments");
-            var newArray = CreateParameterExpressions(method.GetParameters(), arguments);
+            var argumentExpressions = CreateParameterExpressions(method.GetParameters(), arguments);
 
-            var lambda = Expression.Lambda<CommonFunc>(Expression.Convert(Expression.Call(castTarget, method, newArray), typeof(object)), target, arguments);
+            var lambda = Expression.Lambda<CommonFunc>(Expression.Convert(Expression.Call(castTarget, method, argumentExpressions), typeof(object)), target, arguments);
             return lambda.Compile();
         }
 
@@ -95,9 +95,9 @@ namespace Obmevia.Reflection
             var castTarget = method.IsStatic ? null : Expression.Convert(target, method.DeclaringType);
 
             var arguments = Expression.Parameter(typeof(object[]), "arguments");
-            var newArray = CreateParameterExpressions(method.GetParameters(), arguments);
+            var argumentExpressions = CreateParameterExpressions(method.GetParameters(), arguments);
 
-            var lambda = Expression.Lambda<CommonAction>(Expression.Call(castTarget, method, newArray), target, arguments);
+            var lambda = Expression.Lambda<CommonAction>(Expression.Call(castTarget, method, argumentExpressions), target, arguments);
             return lambda.Compile();
         }
 

@@ -12,9 +12,9 @@ namespace Obmevia.Reflection
         /// </summary>
         internal static IEnumerable<TypeInfo> SelfAndBaseTypes(this Type type)
         {
-            for (var temp = type; temp != null; temp = temp.GetTypeInfo().BaseType)
+            for (var current = type; current != null; current = current.GetTypeInfo().BaseType)
             {
-                yield return temp.GetTypeInfo();
+                yield return current.GetTypeInfo();
             }
         }
 

@@ -13,9 +13,9 @@ namespace Obmevia.Serialization
 
         public override bool CanConvert(Type objectType)
         {
-            var a = objectType.GetCustomAttributes(false).OfType<JsonConverterAttribute>();
+            var converterAttributes = objectType.GetCustomAttributes(false).OfType<JsonConverterAttribute>();
 
-            return a.Any(x => x.ConverterType == typeof(JsonNetConverter));
+            return converterAttributes.Any(x => x.ConverterType == typeof(JsonNetConverter));
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

@@ -141,17 +141,17 @@ namespace Obmevia.Serialization
             var methodCache = new Dictionary<Type, MethodInfo>();
             foreach (var propertyInfo in props)
             {
-                MethodInfo func;
-                var tp = propertyInfo.DeclaringType;
-                if (!methodCache.TryGetValue(tp, out func))
+                MethodInfo propertyFakeMethod;
+                var declaringType = propertyInfo.DeclaringType;
+                if (!methodCache.TryGetValue(declaringType, out propertyFakeMethod))
                 {
-                    func = PopulatePropertyFakeMethod(tp);
-                    methodCache[tp] = func;
+                    propertyFakeMethod = PopulatePropertyFakeMethod(declaringType);
+                    methodCache[declaringType] = propertyFakeMethod;
                 }
 
-                if (func != null && (tp.GetTypeInfo().IsDefined(typeof(SerializePropertyAttribute), false) || propertyInfo.IsDefined(typeof(SerializePropertyAttribute), false)))
+                if (propertyFakeMethod != null && (declaringType.GetTypeInfo().IsDefined(typeof(SerializePropertyAttribute), false) || propertyInfo.IsDefined(typeof(SerializePropertyAttribute), false)))
                 {
-                    var property = (ISerializeProperty)func.Invoke(null, new object[] { propertyInfo });
+                    var property = (ISerializeProperty)propertyFakeMethod.Invoke(null, new object[] { propertyInfo });
                     if (property != null)
                     {
                         properties[property.Name] = property;
@@ -159,7 +159,7 @@ namespace Obmevia.Serialization
                 }
                 else
                 {
-                    var attribute = propertyInfo.GetCustomAttributes(typeof(SerializeNameAttribute), false).Cast<SerializeNameAttribute>().SingleOrDefault() ?? tp.GetTypeInfo().GetCustomAttributes(typeof(SerializeNameAttribute), true).Cast<SerializeNameAttribute>().SingleOrDefault();
+                    var attribute = propertyInfo.GetCustomAttributes(typeof(SerializeNameAttribute), false).Cast<SerializeNameAttribute>().SingleOrDefault() ?? declaringType.GetTypeInfo().GetCustomAttributes(typeof(SerializeNameAttribute), true).Cast<SerializeNameAttribute>().SingleOrDefault();
                     var name = attribute == null ? propertyInfo.Name : attribute.GetSerializeName(propertyInfo.Name);
                     properties[name] = new SerializeProperty(name, propertyInfo);
                 }
