@@ -29,9 +29,8 @@ namespace Obmevia
             {
                 throw new TimeoutException();
             }
-            object tobject = task;
             var result = await Task.WhenAny(task, Task.Delay(millisecondsTimeout)).ConfigureAwait(false);
-            if (ReferenceEquals(tobject, result))
+            if (ReferenceEquals(task, result))
                 await task.ConfigureAwait(false);
             else
                 throw new TimeoutException();
@@ -58,9 +57,8 @@ namespace Obmevia
                 throw new TimeoutException();
             }
 
-            object tobject = task;
             var result = await Task.WhenAny(task, Task.Delay(millisecondsTimeout)).ConfigureAwait(false);
-            if (ReferenceEquals(tobject, result))
+            if (ReferenceEquals(task, result))
                 return await task.ConfigureAwait(false);
             else
                 throw new TimeoutException();

@@ -31,21 +31,21 @@ namespace Obmevia.Collections
                 throw new System.ArgumentNullException();
             }
 
-            var len1 = other.Length;
-            if (len1 == 0)
+            var otherLength = other.Length;
+            if (otherLength == 0)
             {
                 return source;
             }
 
-            var len0 = source.Length;
-            if (len0 == 0)
+            var sourceLength = source.Length;
+            if (sourceLength == 0)
             {
                 return other;
             }
 
-            var data = new byte[len0 + len1];
-            System.Buffer.BlockCopy(source, 0, data, 0, len0);
-            System.Buffer.BlockCopy(other, 0, data, len0, len1);
+            var data = new byte[sourceLength + otherLength];
+            System.Buffer.BlockCopy(source, 0, data, 0, sourceLength);
+            System.Buffer.BlockCopy(other, 0, data, sourceLength, otherLength);
 
             return data;
         }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using static Obmevia.Collections.EnumerableExtensions;
 using System.Linq;
-using SysLinqEnum = System.Linq.Enumerable;
 
 namespace Obmevia.Collections
 {
@@ -25,6 +24,6 @@ namespace Obmevia.Collections
             }
         }
 
-        public static int AddRange<T>(this HashSet<T> set, IEnumerable<T> values) => SysLinqEnum.Count(values, set.Add);
+        public static int AddRange<T>(this HashSet<T> set, IEnumerable<T> values) => Enumerable.Count(values, set.Add);
     }
 }

@@ -64,23 +64,23 @@ namespace Obmevia.Configuration
 				return;
 			}
 
-			string newSectionPath2 = sectionPath;
+			string fileSectionPath = sectionPath;
 			if (!unifiedSection)
 			{
-				newSectionPath2 = (newSectionPath2 + ConfigurationPath.KeyDelimiter + System.IO.Path.GetFileNameWithoutExtension(fileName)).TrimStart(ConfigurationPath.KeyDelimiter.ToCharArray());
+				fileSectionPath = (fileSectionPath + ConfigurationPath.KeyDelimiter + System.IO.Path.GetFileNameWithoutExtension(fileName)).TrimStart(ConfigurationPath.KeyDelimiter.ToCharArray());
 			}
 
 			if (filePath.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
 			{
-				AddSection(builder, newSectionPath2, b => b.AddJsonFile(provider, filePath, true, reloadOnChange));
+				AddSection(builder, fileSectionPath, b => b.AddJsonFile(provider, filePath, true, reloadOnChange));
 			}
 			else if (filePath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
 			{
-				AddSection(builder, newSectionPath2, b => b.AddXmlFile(provider, filePath, true, reloadOnChange));
+				AddSection(builder, fileSectionPath, b => b.AddXmlFile(provider, filePath, true, reloadOnChange));
 			}
 			else if (filePath.EndsWith(".ini", StringComparison.OrdinalIgnoreCase))
 			{
-				AddSection(builder, newSectionPath2, b => b.AddIniFile(provider, filePath, true, reloadOnChange));
+				AddSection(builder, fileSectionPath, b => b.AddIniFile(provider, filePath, true, reloadOnChange));
 			}
 		}
 	}

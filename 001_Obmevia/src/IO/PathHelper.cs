@@ -138,15 +138,15 @@ namespace Obmevia.IO
                     // j points to the current element on the stack
 
                     var p = (stack1[j++] + 1) / 2;
-                    var i2 = 0;
+                    var step = 0;
                     char pc;
                     while (true)
                     {
                         if (p == pattern.Length * 2)
                             break;
 
-                        p += i2;
-                        i2 = 2;
+                        p += step;
+                        step = 2;
                         var s = p * 2;
                         
                         // we have reached the end of the pattern - for each state on the stack
@@ -223,9 +223,7 @@ namespace Obmevia.IO
                 stack1 = stack2;
                 stack2 = stack;
             }
-            var p0 = stack1[stack1.Count - 1];
-
-            return p0 == magicExit;
+            return stack1[stack1.Count - 1] == magicExit;
         }
 
         /// <summary>

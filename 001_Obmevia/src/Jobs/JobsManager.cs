@@ -40,8 +40,7 @@ namespace Obmevia.Jobs
             for (var i = 0; i < descriptors.Length; i++)
             {
                 var descriptor = descriptors[i];
-                var job = (Job)_serviceProvider.GetRequiredService(descriptor.Type);
-                jobs[i] = job;
+                jobs[i] = (Job)_serviceProvider.GetRequiredService(descriptor.Type);
             }
 
             return jobs;

@@ -31,9 +31,9 @@ namespace Obmevia.Jobs
             {
                 try
                 {
-                    _logger.LogTrace(11, "Processing");
+                    _logger.LogTrace((int) EventIds.Processing, "Processing");
                     result = await Process(entry.Item, scope.ServiceProvider).ConfigureAwait(false);
-                    _logger.LogTrace(12, "Processed");
+                    _logger.LogTrace((int) EventIds.Processed, "Processed");
                 }
                 catch (Exception e)
                 {
@@ -86,9 +86,9 @@ namespace Obmevia.Jobs
             {
                 try
                 {
-                    _logger.LogTrace(11, "Processing {count} items", items.Length);
+                    _logger.LogTrace((int) EventIds.Processing, "Processing {count} items", items.Length);
                     result = await Process(items, scope.ServiceProvider).ConfigureAwait(false);
-                    _logger.LogTrace(12, "Processed");
+                    _logger.LogTrace((int) EventIds.Processed, "Processed");
                 }
                 catch (Exception e)
                 {
@@ -107,9 +107,8 @@ namespace Obmevia.Jobs
             for (var i = 0; i < items.Length; i++)
             {
                 var entry = entries[i];
-                var r     = result[i];
 
-                entry.Tcs.TrySetResult(r);
+                entry.Tcs.TrySetResult(result[i]);
             }
         }
     }

@@ -69,12 +69,12 @@ namespace Obmevia.Logging
                 _scopeProvider.ForEachScope((s, _) => scope += s + "|", (object)null);
 
                 string message = formatter(state, exception);
-                string mainput = $"[{logLevel:g}]\t{logTime:yyyy-MM-dd HH:mm:ss.ffffff}\t{_name}\t{eventId.Id}\t{message}\t{scope}{Environment.NewLine}";
+                string logText = $"[{logLevel:g}]\t{logTime:yyyy-MM-dd HH:mm:ss.ffffff}\t{_name}\t{eventId.Id}\t{message}\t{scope}{Environment.NewLine}";
                 if (exception != null)
-                    mainput += $"{exception.GetType().FullName}\t{exception.ToDetailedString()}" + Environment.NewLine;
+                    logText += $"{exception.GetType().FullName}\t{exception.ToDetailedString()}" + Environment.NewLine;
 
                 lock (_provider)
-                    File.AppendAllText(filePath, mainput, Encoding.UTF8);
+                    File.AppendAllText(filePath, logText, Encoding.UTF8);
             }
         }
     }

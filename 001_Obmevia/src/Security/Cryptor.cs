@@ -20,9 +20,7 @@ namespace Obmevia.Security
 
         public static string GenerateSecureText()
         {
-            var res = GenerateSecureBytes();
-
-            return Convert.ToBase64String(res);
+            return Convert.ToBase64String(GenerateSecureBytes());
         }
 
         #endregion

@@ -89,9 +89,9 @@ namespace Obmevia.Security
                         throw new ArgumentOutOfRangeException(nameof(iterations), "iterations must be greater than 1.");
                     }
 
-                    var x = new Rfc2898DeriveBytes(password, salt, iterations);
-                    key = x.GetBytes(keyBytes);
-                    iv = x.GetBytes(IvLength);
+                    var deriveBytes = new Rfc2898DeriveBytes(password, salt, iterations);
+                    key = deriveBytes.GetBytes(keyBytes);
+                    iv = deriveBytes.GetBytes(IvLength);
                     return;
                 }
                 default:
@@ -187,9 +187,9 @@ namespace Obmevia.Security
         {
             using (var aes = new AesManaged())
             {
-                using (var encryptor = aes.CreateDecryptor(key, iv))
+                using (var decryptor = aes.CreateDecryptor(key, iv))
                 {
-                    return encryptor.TransformFinalBlock(message, 0, message.Length);
+                    return decryptor.TransformFinalBlock(message, 0, message.Length);
                 }
             }
         }

@@ -22,8 +22,8 @@ namespace Obmevia.Sequences
                     return generator;
                 }
 
-                var v = await LoadSeed(name).ConfigureAwait(false);
-                var result = new AsyncSequenceGenerator(v);
+                var seed = await LoadSeed(name).ConfigureAwait(false);
+                var result = new AsyncSequenceGenerator(seed);
 
                 result.ValueGenerated.Add((s, e) => SaveSeed(name, e.MaxValue));
 

@@ -14,6 +14,6 @@ namespace Obmevia.Sequences
 
 	public interface IEntityIdGeneratorFactory
 	{
-		SnowflakeIdGenerator GetGenerator(int entityId);
+		SnowflakeIdGenerator GetGenerator(int entityType);
 	}
 }

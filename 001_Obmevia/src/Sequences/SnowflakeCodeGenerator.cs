@@ -107,9 +107,7 @@ namespace Obmevia.Sequences
 
         private string MakeCode(string time, int sequence)
         {
-            var ss = sequence.ToString(_sequenceFormat);
-
-            return _config.Prefix + time + _config.GeneratorId + ss + _config.Suffix;
+            return _config.Prefix + time + _config.GeneratorId + sequence.ToString(_sequenceFormat) + _config.Suffix;
         }
 
         private string Time()

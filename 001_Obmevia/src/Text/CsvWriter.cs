@@ -58,7 +58,7 @@ namespace Obmevia.Text
             _delemiter = delemiter??DefaultDelemiter;
             // With a multi-character delimiter such as "; " every single character counts, so a
             // field containing just a space gets quoted.
-            _quotingChars = new HashSet<char>((_delemiter + "\r\n\"").Cast<char>()).ToArray();
+            _quotingChars = new HashSet<char>(_delemiter + "\r\n\"").ToArray();
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace Obmevia.Times
 
             // This count is exact because both ends are at midnight. Jan 1 to Jan 15 gives 14
             // days, which becomes 2 weeks.
-            var dayCount = (int)((end - start).Ticks / (24 * TimeSpan.TicksPerHour));
+            var dayCount = (int)((end - start).Ticks / TimeSpan.TicksPerDay);
 
             if (dayCount % 7 == 0)
                 return new Duration(dayCount / 7, DurationUnit.Weeks);

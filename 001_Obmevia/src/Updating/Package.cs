@@ -89,8 +89,7 @@ namespace Obmevia.Updating
             if (!File.Exists(mfile))
                 return null;
             var manifestJson = File.ReadAllText(mfile, Encoding.UTF8);
-            var manifest = JsonSerialization.FromString<Manifest>(manifestJson);
-            return manifest;
+            return JsonSerialization.FromString<Manifest>(manifestJson);
         }
 
         public void Dispose()

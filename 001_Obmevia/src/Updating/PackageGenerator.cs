@@ -277,16 +277,16 @@ namespace Obmevia.Updating
             configs = c;
             return true;
 
-            bool GetConfigStr(EventId eventId, string n, List<string> l)
+            bool GetConfigStr(EventId eventId, string propertyName, List<string> target)
             {
-                if (!GetStringsArgumentValue(attr.NamedArguments, n, out var arr))
+                if (!GetStringsArgumentValue(attr.NamedArguments, propertyName, out var arr))
                 {
-                    logger?.LogInformation(eventId, "Invalid property {property} on UpdateConfigsAttribute in {assembly}", n, assembly.FullName);
+                    logger?.LogInformation(eventId, "Invalid property {property} on UpdateConfigsAttribute in {assembly}", propertyName, assembly.FullName);
                     return false;
                 }
                 if (arr != null)
                 {
-                    l.AddRange(arr);
+                    target.AddRange(arr);
                 }
                 return true;
             }

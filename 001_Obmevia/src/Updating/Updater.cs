@@ -242,9 +242,7 @@ namespace Obmevia.Updating
                     return true;
             }
 
-            bool isMatch = _keepOldPatterns.Count > 0 && _keepOldPatterns.Any(r => r.IsMatch(path.PathText));
-            
-            return isMatch;
+            return _keepOldPatterns.Count > 0 && _keepOldPatterns.Any(r => r.IsMatch(path.PathText));
         }
 
         private bool DeleteEntry(IFileSystem fs, VPath path)

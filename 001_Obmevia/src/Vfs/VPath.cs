@@ -210,7 +210,7 @@ namespace Obmevia.Vfs
     /// </summary>
     public VPath Normalize()
     {
-      var temp = new Stack<string>();
+      var segments = new Stack<string>();
 
       foreach (var x in DirectorySegments)
       {
@@ -219,24 +219,24 @@ namespace Obmevia.Vfs
         if (x == "..")
         {
           // Above the start a relative path keeps its '..'; an absolute one stays at the root.
-          if (temp.Count > 0 && temp.Peek() != "..") temp.Pop();
-          else if (IsRelative) temp.Push(x);
+          if (segments.Count > 0 && segments.Peek() != "..") segments.Pop();
+          else if (IsRelative) segments.Push(x);
           continue;
         }
 
-        temp.Push(x);
+        segments.Push(x);
       }
 
-      var another = IsFile ? Name : "";
+      var normalized = IsFile ? Name : "";
 
       // The stack enumerates newest first, so each segment is prepended: '/abc/./def/x.txt' keeps
       // abc and def, builds 'def/x.txt' then 'abc/def/x.txt', and regains its leading separator
       // below; a directory starts from an empty name and so keeps its trailing separator.
-      another = temp.Aggregate(another, (current, segment) => segment + DirectorySeparator + current);
+      normalized = segments.Aggregate(normalized, (current, segment) => segment + DirectorySeparator + current);
 
-      if (IsAbsolute) another = DirectorySeparator + another;
+      if (IsAbsolute) normalized = DirectorySeparator + normalized;
 
-      return new VPath(another);
+      return new VPath(normalized);
     }
 
     public string GetExtension()

@@ -47,17 +47,17 @@ namespace Obmevia.Tcp.Hubs
 		
 		private void TryRegister<TRequest, TReply>(Func<TRequest, TSession, TReply> handleRequest)
 		{
-			var currTypeInfo = typeof(TRequest);
+			var requestType = typeof(TRequest);
 
 			var reqAttr = (MessageAttribute)typeof(TRequest).GetTypeInfo().GetCustomAttribute(typeof(MessageAttribute), false);
 
 			if (reqAttr == null)
-				throw new LocalProtocolException("Request type " + currTypeInfo.FullName + " does not have MessageAttribute defined.");
+				throw new LocalProtocolException("Request type " + requestType.FullName + " does not have MessageAttribute defined.");
 
 
 			if (reqAttr.ExpectedReply != null && reqAttr.ExpectedReply != typeof(TReply))
 			{
-				throw new LocalProtocolException($"TReply does not match MessageAttribute.ExpectedReply for request type {currTypeInfo}.");
+				throw new LocalProtocolException($"TReply does not match MessageAttribute.ExpectedReply for request type {requestType}.");
 			}
 
 
@@ -79,17 +79,17 @@ namespace Obmevia.Tcp.Hubs
 
 		private void TryRegister<TRequest, TReply>(Func<TRequest, TSession, Task<TReply>> handleRequest)
 		{
-			var currTypeInfo = typeof(TRequest);
+			var requestType = typeof(TRequest);
 
 			var reqAttr = (MessageAttribute)typeof(TRequest).GetTypeInfo().GetCustomAttribute(typeof(MessageAttribute), false);
 
 			if (reqAttr == null)
-				throw new LocalProtocolException("Request type " + currTypeInfo.FullName + " does not have MessageAttribute defined.");
+				throw new LocalProtocolException("Request type " + requestType.FullName + " does not have MessageAttribute defined.");
 
 
 			if (reqAttr.ExpectedReply != null && reqAttr.ExpectedReply != typeof(TReply))
 			{
-				throw new LocalProtocolException($"TReply does not match MessageAttribute.ExpectedReply for request type {currTypeInfo}.");
+				throw new LocalProtocolException($"TReply does not match MessageAttribute.ExpectedReply for request type {requestType}.");
 			}
 
 

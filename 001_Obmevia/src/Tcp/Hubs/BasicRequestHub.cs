@@ -61,7 +61,7 @@ namespace Obmevia.Tcp.Hubs
                 throw new LocalProtocolException(string.Format("Type {0} alreay registered with another id.", typeof(TReply)));
             }
 
-            Func<object, TSession, object> wrappedHandler =   handleRequest != null ? (request, manager) => handleRequest((TRequest)request, manager) : (Func<object, TSession, object>)null;
+            Func<object, TSession, object> wrappedHandler =   handleRequest != null ? (request, session) => handleRequest((TRequest)request, session) : (Func<object, TSession, object>)null;
             lock (((ICollection)_registry).SyncRoot)
             {
                 _registry.Add(new RequestReply(new TypeWrapper(typeof (TRequest), requestTypeId), new TypeWrapper(typeof (TReply), replyTypeId), wrappedHandler));
@@ -90,7 +90,7 @@ namespace Obmevia.Tcp.Hubs
                 throw new LocalProtocolException(string.Format("Type {0} alreay registered with another id.", typeof(TReply)));
             }
 
-            Func<object, TSession, object> wrappedHandler = handleRequest != null ? (request, manager) => handleRequest((TRequest)request, manager) : (Func<object, TSession, object>)null;
+            Func<object, TSession, object> wrappedHandler = handleRequest != null ? (request, session) => handleRequest((TRequest)request, session) : (Func<object, TSession, object>)null;
             lock (((ICollection)_registry).SyncRoot)
             {
                 _registry.Add(new RequestReply(new TypeWrapper(typeof(TRequest), requestTypeId), new TypeWrapper(typeof(TReply), replyTypeId), wrappedHandler));
@@ -138,8 +138,7 @@ namespace Obmevia.Tcp.Hubs
             var requestObj = _serializer.ObjectFromBytes(requestBytes, record.Request.Type);
             var reply = record.Handler(requestObj, session);
 
-            Type[] ts;
-            if (reply != null && reply.GetType().HasGenericClassDefination(typeof(Task<>), out ts))
+            if (reply != null && reply.GetType().HasGenericClassDefination(typeof(Task<>), out _))
             {
                 reply = await AwaitReplyTask(reply).ConfigureAwait(false);
             }

@@ -121,7 +121,7 @@ namespace Obmevia.Tcp.Messaging
             var data = message.Data;
             var package = new byte[DataIndex + data.Length];
 
-            NetworkBytes.FromInt32(data.Length).CopyTo(package, 0);
+            NetworkBytes.FromInt32(data.Length).CopyTo(package, PackageLengthIndex);
             NetworkBytes.FromGuid(message.Id).CopyTo(package, MessageIdIndex);
             NetworkBytes.FromGuid(message.RequestId).CopyTo(package, RequestIdIndex);
             data.CopyTo(package, DataIndex);
