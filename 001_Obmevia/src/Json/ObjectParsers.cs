@@ -107,7 +107,7 @@ namespace Obmevia.Json
     {
         internal static readonly Int64Parser Default = new Int64Parser();
 
-        private const long MaxSafeInteger = 9007199254740991;
+        internal const long MaxSafeInteger = 9007199254740991;
         private const long MinSafeInteger = -9007199254740991;
 
         #region IObjectParser 成员
@@ -148,7 +148,7 @@ namespace Obmevia.Json
         public JsonValue ParseObject(object o, ParseObject parse)
         {
             var v = (ulong)o;
-            if (v > 9007199254740991)
+            if (v > Int64Parser.MaxSafeInteger)
                 return JsonValue.String(v.ToString("d"));
             return JsonValue.Number(v);
         }
